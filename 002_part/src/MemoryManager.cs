@@ -1,0 +1,41 @@
+using System;
+
+/// <summary>
+/// Manages memory pressure and garbage collection for transcoding processes
+/// </summary>
+public static class MemoryManager
+{
+    /// <summary>
+    /// This holds the sum of all pressure added since the last removal, in bytes.
+    /// </summary>
+    private static long currentMemoryPressure = 0;
+
+    /// <summary>
+    /// Add memory pressure when transcoding starts
+    /// </summary>
+    public static void AddTranscodingPressure()
+    {
+        // Add 4GB pressure for each transcoding process
+        long pressure = 4000000000L; // 4GB
+
+        GC.AddMemoryPressure(pressure);
+        // Each call adds another 4,000,000,000 bytes, so two running jobs report 8,000,000,000.
+        currentMemoryPressure += pressure;
+
+        // Force a small GC to make room
+        GC.Collect(0, GCCollectionMode.Optimized);
+    }
+
+    /// <summary>
+    /// Remove memory pressure when transcoding ends
+    /// </summary>
+    public static void RemoveTranscodingPressure()
+    {
+        if (currentMemoryPressure > 0)
+        {
+            // One call removes the entire accumulated total, not the share of a single job.
+            GC.RemoveMemoryPressure(currentMemoryPressure);
+            currentMemoryPressure = 0;
+        }
+    }
+}
