@@ -6,13 +6,8 @@ using AvaloniaWindow = Avalonia.Controls.Window;
 
 namespace AutoRipper.Views
 {
-    public class DependencyWelcomeWindow : AvaloniaWindow
+    public partial class DependencyWelcomeWindow : AvaloniaWindow
     {
-        /// <summary>
-        /// Never assigned here; ShowAsync looks the buttons up by name instead.
-        /// </summary>
-        internal Button btnSkip = null!, btnSetUpNow = null!;
-
         public DependencyWelcomeWindow()
         {
             InitializeComponent();

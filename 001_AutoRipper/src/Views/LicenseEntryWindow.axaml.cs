@@ -16,7 +16,7 @@ namespace AutoRipper.Views
     /// app: the MakeMKV key is stored via LicenseActivation, the FileBot license block
     /// goes to a temp file handed to "filebot --license".
     /// </summary>
-    public class LicenseEntryWindow : Window
+    public partial class LicenseEntryWindow : Window
     {
         private LicenseTarget _target;
         private string? _fileBotExePath;

@@ -478,34 +478,6 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>
-    /// The close is cancelled so the async cleanup can be awaited, and the window is hidden
-    /// meanwhile so it cannot be interacted with. Processes are cleaned up before the show memory
-    /// is saved.
-    /// </summary>
-    async void OnWindowClosing(object? sender, WindowClosingEventArgs e)
-    {
-        try
-        {
-            // Hide the window immediately to prevent double-click events
-            this.IsVisible = false;
-            
-            e.Cancel = true; // Don't close immediately
-
-            // Kill all processes in the registry
-            await RippingEngine.CleanupProcesses();
-            _showMemory?.Save();
-
-            // Now actually close
-            this.Close();
-        }
-        catch (Exception ex)
-        {
-            Console.Error.WriteLine($"Error during window closing: {ex.Message}");
-            this.Close(); // Force close on error
-        }
-    }
-    
     // Helper methods for showing dialogs in Avalonia
     private async Task ShowMessageBox(string title, string message)
     {

@@ -207,52 +207,6 @@ namespace AutoRipper.Views
             }
         }
 
-        /// <summary>
-        /// Each named control is looked up in the name scope. A control missing from the markup, or
-        /// a missing name scope, leaves its field null.
-        /// </summary>
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-                Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-            cmbDrives = this.FindNameScope()?.Find<ComboBox>("cmbDrives");
-            btnRefreshDrives = this.FindNameScope()?.Find<Button>("btnRefreshDrives");
-            btnEject = this.FindNameScope()?.Find<Button>("btnEject");
-            btnNewWindow = this.FindNameScope()?.Find<Button>("btnNewWindow");
-            btnSettings = this.FindNameScope()?.Find<Button>("btnSettings");
-            rdoTVShow = this.FindNameScope()?.Find<RadioButton>("rdoTVShow");
-            rdoMovie = this.FindNameScope()?.Find<RadioButton>("rdoMovie");
-            chkMultiMovieDisc = this.FindNameScope()?.Find<CheckBox>("chkMultiMovieDisc");
-            grpTVShowInputs = this.FindNameScope()?.Find<Border>("grpTVShowInputs");
-            txtTVTitle = this.FindNameScope()?.Find<TextBox>("txtTVTitle");
-            btnSearchTVShow = this.FindNameScope()?.Find<Button>("btnSearchTVShow");
-            txtSeason = this.FindNameScope()?.Find<TextBox>("txtSeason");
-            txtDiscNumber = this.FindNameScope()?.Find<TextBox>("txtDiscNumber");
-            txtEpisodeStart = this.FindNameScope()?.Find<TextBox>("txtEpisodeStart");
-            txtEpisodeEnd = this.FindNameScope()?.Find<TextBox>("txtEpisodeEnd");
-            txtDVDCompareUrl = this.FindNameScope()?.Find<TextBox>("txtDVDCompareUrl");
-            btnOpenDVDCompare = this.FindNameScope()?.Find<Button>("btnOpenDVDCompare");
-            txtTheDiscDbData = this.FindNameScope()?.Find<TextBox>("txtTheDiscDbData");
-            btnOpenTheDiscDb = this.FindNameScope()?.Find<Button>("btnOpenTheDiscDb");
-            grpMovieInputs = this.FindNameScope()?.Find<Border>("grpMovieInputs");
-            txtMovieTitle = this.FindNameScope()?.Find<TextBox>("txtMovieTitle");
-            btnSearchMovie = this.FindNameScope()?.Find<Button>("btnSearchMovie");
-            txtMovieYear = this.FindNameScope()?.Find<TextBox>("txtMovieYear");
-            chkTranscode = this.FindNameScope()?.Find<CheckBox>("chkTranscode");
-            cmbHandBrakePreset = this.FindNameScope()?.Find<ComboBox>("cmbHandBrakePreset");
-            btnClearQueue = this.FindNameScope()?.Find<Button>("btnClearQueue");
-            txtLog = this.FindNameScope()?.Find<TextBox>("txtLog");
-            mkvMergeSection = this.FindNameScope()?.Find<StackPanel>("mkvMergeSection");
-            listViewMkvMerge = this.FindNameScope()?.Find<ListBox>("listViewMkvMerge");
-            listViewQueue = this.FindNameScope()?.Find<ListBox>("listViewQueue");
-            btnStart = this.FindNameScope()?.Find<Button>("btnStart");
-            btnCancel = this.FindNameScope()?.Find<Button>("btnCancel");
-            rippingStatusLabel = this.FindNameScope()?.Find<TextBlock>("rippingStatusLabel");
-            rippingProgressBar = this.FindNameScope()?.Find<ProgressBar>("rippingProgressBar");
-            transcodingStatusLabel = this.FindNameScope()?.Find<TextBlock>("transcodingStatusLabel");
-            transcodingProgressBar = this.FindNameScope()?.Find<ProgressBar>("transcodingProgressBar");
-        }
-
         private (bool Success, List<string> DisplayNames, List<string> Ids, string? Error) EnumerateDrives()
         {
             try

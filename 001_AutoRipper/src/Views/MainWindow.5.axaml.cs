@@ -152,6 +152,10 @@ namespace AutoRipper.Views {
                 });
 
                 if (result == true) {
+                    // Hidden while the engine's child processes are ended and the show memory saved.
+                    this.IsVisible = false;
+                    await RippingEngine.CleanupProcesses();
+                    _showMemory?.Save();
                     this.Closing -= OnWindowClosing;
                     this.Close();
                 }

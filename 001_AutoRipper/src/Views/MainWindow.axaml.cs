@@ -177,11 +177,6 @@ public partial class MainWindow : Window
     }
     #endregion
 
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private void InitializeUI()
     {
         // Initialize services

@@ -20,9 +20,4 @@ public partial class SettingsWindow : Window
         public required string ButtonName { get; init; }
         public required string PathTextBoxName { get; init; }
     }
-
-    public SettingsWindow()
-    {
-        InitializeComponent();
-    }
 }

@@ -160,11 +160,6 @@ namespace AutoRipper.Views
             });
         }
 
-        private void InitializeComponent()
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
         // Helper to get string properties from AppSettings. Tries each candidate
         // name in order until one resolves.
         private string GetStringSetting(params string[] propNames)

@@ -13,7 +13,7 @@ namespace AutoRipper.Views
     /// InitializeComponent, so renaming a Name in the markup leaves the field null and the event
     /// wiring there throws.
     /// </summary>
-    public class TelegramSetupWindow : Window
+    public partial class TelegramSetupWindow : Window
     {
         private TextBox _botTokenTextBox;
         private TextBox _chatIdTextBox;
