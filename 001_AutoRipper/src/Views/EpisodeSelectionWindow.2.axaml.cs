@@ -129,8 +129,8 @@ namespace AutoRipper.Views
         {
             var dialog = new EpisodeSelectionWindow();
             dialog.ShowTwoPartCheckbox = showTwoPartCheckbox;
-            // The top-N limit applies only when a preselection list is passed, even an empty one.
-            dialog.SetupForm(titles, instruction, preselectedTitles, applyTopNLimit: preselectedTitles != null);
+            // The auto-selection counts as valid only when a preselection list is passed, even an empty one.
+            dialog.SetupForm(titles, instruction, preselectedTitles, autoSelectionValid: preselectedTitles != null);
             await dialog.ShowDialog(parent);
             // A dialog closed without a selection yields an empty list, never null.
             return (dialog.DialogResult, dialog.SelectedTitles ?? new List<TitleInfo>());

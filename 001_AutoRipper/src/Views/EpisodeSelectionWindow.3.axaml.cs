@@ -32,6 +32,12 @@ public partial class EpisodeSelectionWindow : Window
     private static FuncDataTemplate<object> SubtitleTrackTemplate =>
         new((_, _) => BuildTrackRow("Include this subtitle track", "SubGroupName", "Set as default subtitle track"));
 
+    private static Control BuildAudioTrackItem() =>
+        BuildTrackRow("Include this audio track", "AudioGroupName", "Set as default audio track");
+
+    private static Control BuildSubtitleTrackItem() =>
+        BuildTrackRow("Include this subtitle track", "SubGroupName", "Set as default subtitle track");
+
     private static Control BuildTrackRow(string includeTip, string groupNamePath, string defaultTip)
     {
         var row = new StackPanel

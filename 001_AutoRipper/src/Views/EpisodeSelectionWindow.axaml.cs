@@ -79,7 +79,12 @@ namespace AutoRipper.Views
         public bool ShowTwoPartCheckbox
         {
             get => _showTwoPartCheckbox;
-            set => _showTwoPartCheckbox = value;
+            set
+            {
+                _showTwoPartCheckbox = value;
+                // Callers may set this after the constructor has built the rows, so the rows follow.
+                _allTitleViewModels?.ForEach(vm => vm.ShowTwoPartCheckbox = value);
+            }
         }
         
         /// <summary>
@@ -103,11 +108,11 @@ namespace AutoRipper.Views
 
 
         /// <summary>
-        /// Initializes component AXAML.
+        /// Builds the window in code and looks up its named controls.
         /// </summary>
         private void InitializeComponent()
         {
-            AvaloniaXamlLoader.Load(this);
+            BuildLayout();
             
             // Find controls
             _instructionLabel = this.FindControl<TextBlock>("InstructionLabel")!;
@@ -680,7 +685,7 @@ namespace AutoRipper.Views
         private async Task ShowPreviewErrorAsync(string message)
         {
             await MessageBoxManager.GetMessageBoxStandard("MPV Preview", message,
-                ButtonEnum.Ok, Icon.Warning, WindowStartupLocation.CenterScreen).ShowAsync();
+                ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Warning, WindowStartupLocation.CenterScreen).ShowAsync();
         }
         
         public void StopAllPreviews()

@@ -11,6 +11,101 @@ namespace AutoRipper.Views
     public partial class EpisodeSelectionWindow : Window
     {
         /// <summary>
+        /// Builds the window's layout in code; the named controls are registered in the window's
+        /// NameScope so InitializeComponent finds them by name.
+        /// </summary>
+        private void BuildLayout()
+        {
+            Title = "Select Titles";
+            Width = 900;
+            Height = 650;
+            WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            Background = new ImmutableSolidColorBrush(0xFF2B2B2B);
+
+            var instructionLabel = new TextBlock
+            {
+                Name = "InstructionLabel",
+                FontSize = 14,
+                FontWeight = FontWeight.Bold,
+                TextWrapping = TextWrapping.Wrap,
+                Margin = new Thickness(0, 0, 0, 10)
+            };
+            var titlesListBox = new ListBox
+            {
+                Name = "TitlesListBox",
+                ItemTemplate = new FuncDataTemplate<TitleInfoViewModel>((_, scope) => BuildTitleItem(scope))
+            };
+            var titlesScroller = new ScrollViewer
+            {
+                Name = "TitlesScroller",
+                Content = titlesListBox,
+                HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
+                Margin = new Thickness(0, 0, 0, 10)
+            };
+            Grid.SetRow(titlesScroller, 1);
+
+            // The language panels live in the flyouts of their buttons and are filled per disc.
+            var audioLanguagePanel = new StackPanel { Name = "AudioLanguagePanel", Spacing = 2 };
+            var subtitleLanguagePanel = new StackPanel { Name = "SubtitleLanguagePanel", Spacing = 2 };
+            var audioLanguageButton = new Button { Name = "AudioLanguageButton", Content = "Audio: All", Flyout = new Flyout { Content = audioLanguagePanel } };
+            var subtitleLanguageButton = new Button { Name = "SubtitleLanguageButton", Content = "Subs: All", Flyout = new Flyout { Content = subtitleLanguagePanel } };
+            // Checked to match the list, which starts with every title shown.
+            var showM2tsCheckBox = new CheckBox { Name = "ShowM2tsCheckBox", Content = "Show .m2ts", IsChecked = true };
+            var countdownLabel = new TextBlock
+            {
+                Name = "CountdownLabel",
+                Foreground = new ImmutableSolidColorBrush(0xFFFF6B35),
+                FontWeight = FontWeight.Bold,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            var selectAllButton = new Button { Name = "SelectAllButton", Content = "Select All" };
+            var selectButton = new Button { Name = "SelectButton", Content = "Select", Width = 90 };
+            var cancelButton = new Button { Name = "CancelButton", Content = "Cancel", Width = 80 };
+
+            var footer = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+                Children =
+                {
+                    new StackPanel
+                    {
+                        Orientation = Orientation.Horizontal,
+                        Spacing = 10,
+                        Children = { showM2tsCheckBox, audioLanguageButton, subtitleLanguageButton, countdownLabel }
+                    },
+                    new StackPanel
+                    {
+                        Orientation = Orientation.Horizontal,
+                        Spacing = 10,
+                        [Grid.ColumnProperty] = 1,
+                        Children = { selectAllButton, selectButton, cancelButton }
+                    }
+                }
+            };
+            Grid.SetRow(footer, 2);
+
+            Content = new Grid
+            {
+                Margin = new Thickness(10),
+                RowDefinitions = new RowDefinitions("Auto,*,Auto"),
+                Children = { instructionLabel, titlesScroller, footer }
+            };
+
+            var scope = new NameScope();
+            foreach (Control control in new Control[]
+            {
+                instructionLabel, titlesListBox, titlesScroller, selectButton, selectAllButton, cancelButton,
+                countdownLabel, showM2tsCheckBox, audioLanguageButton, subtitleLanguageButton,
+                audioLanguagePanel, subtitleLanguagePanel
+            })
+            {
+                scope.Register(control.Name!, control);
+            }
+            NameScope.SetNameScope(this, scope);
+            scope.Complete();
+        }
+
+        /// <summary>
         /// Builds one row of the episode list in code; every binding path resolves against the
         /// row's DataContext, so the item type must expose these property names or the bindings
         /// stay unresolved without throwing.
