@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Avalonia.Controls;
 using System.Collections.Generic;
@@ -181,6 +182,65 @@ namespace AutoRipper
         private static readonly Dictionary<string, bool> activeDrives = new();
         private static readonly object driveLockObject = new();
         private static Dictionary<string, string> driveLetterMap = new();
+        private static readonly List<Process> startedProcesses = new();
+
+        /// <summary>
+        /// True while a rip on the drive runs (from SetDriveActive(drive, true) until false).
+        /// </summary>
+        public static bool IsDriveActive(string drive)
+        {
+            lock (driveLockObject)
+            {
+                return activeDrives.TryGetValue(drive, out var active) && active;
+            }
+        }
+
+        public static void SetDriveActive(string drive, bool active)
+        {
+            lock (driveLockObject)
+            {
+                if (active) activeDrives[drive] = true;
+                else activeDrives.Remove(drive);
+            }
+        }
+
+        /// <summary>
+        /// Remembers a process the engine started so CleanupProcesses can end it; exited (or
+        /// already disposed) ones are dropped from the list here.
+        /// </summary>
+        private static void TrackProcess(Process process)
+        {
+            lock (startedProcesses)
+            {
+                startedProcesses.RemoveAll(p => { try { return p.HasExited; } catch { return true; } });
+                startedProcesses.Add(process);
+            }
+        }
+
+        /// <summary>
+        /// Ends every still-running process the engine started, with its own children, and waits
+        /// up to 5 seconds for each to go.
+        /// </summary>
+        public static async Task CleanupProcesses()
+        {
+            List<Process> running;
+            lock (startedProcesses)
+            {
+                running = startedProcesses.ToList();
+                startedProcesses.Clear();
+            }
+            foreach (var process in running)
+            {
+                try
+                {
+                    if (process.HasExited) continue;
+                    process.Kill(entireProcessTree: true);
+                    using var timeout = new System.Threading.CancellationTokenSource(5000);
+                    await process.WaitForExitAsync(timeout.Token);
+                }
+                catch { }
+            }
+        }
 
         /// <summary>
         /// Calculates progress, speed and ETA from the growing output file size

@@ -52,13 +52,30 @@ public partial class MainWindow : Window
 
                 try
                 {
-                    foreach (var drive in DriveInfo.GetDrives())
+                    // The platform service lists the drives by MakeMKV id ("disc:N"), which the
+                    // engine and eject read; the combo shows its display names.
+                    var (listed, displayNames, ids, listError) = EnumerateDrives();
+                    if (!listed)
                     {
-                        // IsReady is checked first because VolumeLabel throws on an empty drive.
-                        if (drive.DriveType == DriveType.CDRom && drive.IsReady)
-                        {
-                            opticalDrives.Add(drive.Name);
+                        throw new Exception(listError);
+                    }
 
+                    for (int i = 0; i < ids.Count; i++)
+                    {
+                        opticalDrives.Add(ids[i]);
+
+                        // Where the drive's root is a mounted drive (e.g. "E:\"), the disc ID and
+                        // label are read from the disc's own files; otherwise MakeMKV's entry
+                        // stands. IsReady is checked first because VolumeLabel throws on an empty
+                        // drive.
+                        var drive = DriveInfo.GetDrives().FirstOrDefault(d => d.DriveType == DriveType.CDRom && d.IsReady
+                            && displayNames[i].StartsWith(d.Name + " - "));
+                        if (drive == null)
+                        {
+                            drives.Add(displayNames[i]);
+                        }
+                        else
+                        {
                             string discId = "";
                             string volumeLabel = drive.VolumeLabel;
 
@@ -203,6 +220,24 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>
+    /// Reads a disc ID ("DISC_ID", "DiscId", "disc_id" followed by hex digits, as an element,
+    /// attribute or "key: value") from the raw text of a disc info file; "" when none is found or
+    /// the file cannot be read.
+    /// </summary>
+    private static string ExtractDiscId(string path)
+    {
+        try
+        {
+            var match = Regex.Match(File.ReadAllText(path), @"DISC_?ID\W*([A-F0-9]+)", RegexOptions.IgnoreCase);
+            return match.Success ? match.Groups[1].Value : "";
+        }
+        catch
+        {
+            return "";
+        }
+    }
+
     private void UpdateInputFields()
     {
         var rdoTVShow = this.FindControl<RadioButton>("rdoTVShow")!;
@@ -228,18 +263,13 @@ public partial class MainWindow : Window
         if ((isTVShow || isMovie) && cmbDrives.SelectedItem != null)
         {
             var selectedDrive = cmbDrives.SelectedItem.ToString() ?? "";
-            var firstDash = selectedDrive.IndexOf('-');
-            if (firstDash >= 0)
+            // Text after the last " - " is the label, since entries are "root - discId - label"
+            // or "root - label".
+            var lastSeparator = selectedDrive.LastIndexOf(" - ", StringComparison.Ordinal);
+            if (lastSeparator >= 0)
             {
-                var secondDash = selectedDrive.IndexOf('-', firstDash + 1);
-                if (secondDash >= 0)
-                {
-                    // Text after the second '-' is the label, since entries are "root - discId -
-                    // label" or "root - label"; with no disc ID the label is only picked up if the
-                    // label itself contains a '-', otherwise nothing is parsed.
-                    var discLabel = selectedDrive.Substring(secondDash + 1).Trim();
-                    ParseDiscLabel(discLabel);
-                }
+                var discLabel = selectedDrive.Substring(lastSeparator + 3).Trim();
+                ParseDiscLabel(discLabel);
             }
         }
     }

@@ -16,6 +16,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using AutoRipper.Services;
+using AutoRipper.Classes;
 using Avalonia.Threading;
 using System.Collections;
 
@@ -70,6 +71,7 @@ public partial class MainWindow : Window
         // The flag and button states are set before the try, so the finally block always restores
         // them, whichever branch exits.
         _isRipping = true;
+        OperationsData.CurrentlyRetrieving = true;
         btnStart.IsEnabled = false;
         btnCancel.IsEnabled = true;
         btnEject.IsEnabled = false;
@@ -121,8 +123,8 @@ public partial class MainWindow : Window
                     throw new Exception("Invalid TV show input.");
                 }
 
-                await RippingEngine.RipTVShowAsync(this, drive, title, season, episodeStart, episodeEnd, discNum,
-                    transcode, hbPreset, settings, _rippingProgress, _cancellationTokenSource.Token,
+                await RippingEngine.RipTVShowAsync(title, season, episodeStart, episodeEnd, drive, discNum,
+                    settings, _rippingProgress, _cancellationTokenSource.Token, transcode, hbPreset, this,
                     dvdCompareUrl ?? "", theDiscDbData);
                 
                 // Save show memory after successful rip
@@ -191,6 +193,8 @@ public partial class MainWindow : Window
             btnStart.IsEnabled = true;
             btnCancel.IsEnabled = false;
             _isRipping = false;
+            // A rip another window runs on another drive keeps the flag set.
+            OperationsData.CurrentlyRetrieving = _opticalDrives.Any(RippingEngine.IsDriveActive);
             btnEject.IsEnabled = true;
         }
     }
@@ -308,13 +312,13 @@ public partial class MainWindow : Window
             {
                 // The eject runs on a thread-pool thread so the window stays responsive while the
                 // tray opens. The log update is then marshalled back to the UI thread.
-                await Task.Run(async () => await _platformService.EjectDrive(drive));
+                bool ejected = await Task.Run(async () => await _platformService.EjectDrive(drive));
                 
                 // Update UI on main thread
                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => {
                     var txtLog = this.FindControl<TextBox>("txtLog")
                         ?? throw new InvalidOperationException("txtLog not found");
-                    txtLog.Text += $"Drive {drive} ejected successfully.\n";
+                    txtLog.Text += ejected ? $"Drive {drive} ejected successfully.\n" : $"Drive {drive} could not be ejected.\n";
                 });
             }
             catch (Exception ex)

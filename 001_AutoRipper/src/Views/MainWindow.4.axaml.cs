@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using AutoRipper.Models;
 using AutoRipper.Services;
 using AutoRipper.Views;
 using System;

@@ -4,6 +4,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
 using AutoRipper.Services;
+using AutoRipper.Classes;
 using MsBox.Avalonia;
 using MsBox.Avalonia.Base;
 using MsBox.Avalonia.Enums;
@@ -285,10 +286,13 @@ public partial class MainWindow : Window
             var queueFile = TranscodeQueueManager.QueueFile;
             if (!File.Exists(queueFile))
             {
+                OperationsData.CurrentlyEncoding = false;
                 return;
             }
 
             var queueEntries = new List<QueueItem>();
+            // True when a processing entry's transcoder is alive or its log is still being written.
+            bool encoding = false;
             var lines = await File.ReadAllLinesAsync(queueFile);
 
             foreach (var line in lines.Where(l => !string.IsNullOrWhiteSpace(l)))
@@ -384,6 +388,7 @@ public partial class MainWindow : Window
                                 status = "Stalled";
                             }
                         }
+                        encoding |= isActuallyRunning;
                         
                         // Read progress from log file or PID mapping for better accuracy
                         string hbLogTarget = "";
@@ -466,6 +471,8 @@ public partial class MainWindow : Window
                     queueEntries.Add(new QueueItem { FileName = fileName, Status = status });
                 }
             }
+
+            OperationsData.CurrentlyEncoding = encoding;
 
             // Update the ObservableCollection
             _queueItems.Clear();
