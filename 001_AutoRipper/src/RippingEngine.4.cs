@@ -178,6 +178,17 @@ namespace AutoRipper
         }
 
         private static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
+        private const uint GENERIC_READ = 0x80000000;
+
+        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        private static extern IntPtr CreateFile(string lpFileName, uint dwDesiredAccess, uint dwShareMode, IntPtr lpSecurityAttributes,
+            uint dwCreationDisposition, uint dwFlagsAndAttributes, IntPtr hTemplateFile);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool GetFileSizeEx(IntPtr hFile, out long lpFileSize);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool CloseHandle(IntPtr hObject);
         private static readonly Dictionary<string, bool> activeDrives = new();
         private static readonly object driveLockObject = new();
         private static Dictionary<string, string> driveLetterMap = new();

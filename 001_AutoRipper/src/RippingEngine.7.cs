@@ -259,7 +259,7 @@ public static partial class RippingEngine
             
             // Parse file sizes for ALL titles first (before filtering by duration)
             var allTitleSizes = new Dictionary<int, long>();
-            foreach (var line in drivesOut.Split(new[] { "\r\n", " \n", "\r" }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (var line in drivesOut.Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries))
             {
                 // The size is a number with an optional unit. "4.2 GB" becomes (long)(4.2 * 1024³)
                 // = 4509715660 bytes. The invariant culture keeps the '.' decimal separator
@@ -1514,6 +1514,19 @@ public static partial class RippingEngine
                 RippingPercent = 0
             });
 
+            // Shared with the episode and extra monitors below
+            var titleContext = new TitleContext
+            {
+                allTitles = allTitles, minMinutes = minMinutes, maxMinutes = maxMinutes, titleSizes = titleSizes,
+                episodeCount = episodeCount, tempPath = tempPath, episodeBytesToRip = episodeBytesToRip,
+                totalBytesToRip = totalBytesToRip, userSelectedExtras = userSelectedExtras,
+                rip = new RipContext
+                {
+                    progress = progress, cancellationToken = cancellationToken, settings = settings, showTitle = showTitle,
+                    transcode = transcode, handBrakePreset = handBrakePreset, logger = logger
+                }
+            };
+
             foreach (var tnum in finalSelectedTitles)
             {
                 episodeIndex++;
@@ -1574,8 +1587,6 @@ public static partial class RippingEngine
                     RippingPercent = (int)((completedBytes * 100) / totalBytesToRip)
                 });
 
-                // Enable monitoring - it will poll drive bytes read while MakeMKV is mounting
-                bool monitoringActive = true;
                 progress?.Report(new RipProgress 
                 { 
                     StatusMessage = $"Starting episode {episodeIndex}/{episodeCount}: {episodeDisplay}",
@@ -1587,9 +1598,16 @@ public static partial class RippingEngine
                 long completedBytesBeforeThisEpisode = completedBytes;
                 long totalBytesForMonitoring = totalBytesToRip;
                 long totalMBForMonitoring = totalMB;
-                // The monitor runs alongside the MakeMKV call and is awaited after the call
-                // finishes.
-                var monitorTask = Task.Run(() => MonitorBytesReadAsync(drive, cancellationToken), cancellationToken);
+                // The monitor watches the output file grow while MakeMKV runs; it stops once
+                // monitoringActive is cleared after the call and is awaited then.
+                titleContext.episodeIndex = episodeIndex;
+                var episodeMonitor = new EpisodeRipState
+                {
+                    episodeDisplay = episodeDisplay, expectedSizeBytes = expectedSizeBytes,
+                    totalBytesForMonitoring = totalBytesForMonitoring, completedBytesBeforeThisEpisode = completedBytesBeforeThisEpisode,
+                    totalMBForMonitoring = totalMBForMonitoring, monitoringActive = true, titles = titleContext
+                };
+                var monitorTask = Task.Run(episodeMonitor.MonitorRipAsync, cancellationToken);
 
                 // Log per-command details for tracking
                 logger.LogSeparator($"RIPPING EPISODE {episodeIndex}/{episodeCount}");
@@ -1611,7 +1629,7 @@ public static partial class RippingEngine
                     progress,
                     cancellationToken
                 );
-                monitoringActive = false;
+                episodeMonitor.monitoringActive = false;
                 await monitorTask;
                 TimeSpan makemkvDuration = DateTime.Now - makemkvStartTime;
                 
@@ -1800,36 +1818,37 @@ public static partial class RippingEngine
 
                     _ = Task.Run(async () =>
                     {
+                        bool remuxOk = false;
                         try
                         {
                             var audioTracks = titleToSegmentMap.ContainsKey(tnum) 
-                                ? titleToSegmentMap[tnum].Audio
+                                ? titleToSegmentMap[tnum].AudioTrackDetails
                                     .Where(a => a.IsSelected)
-                                    .OrderBy(a => a.AudioOrderPriority)
+                                    .OrderBy(a => a.TypeIndex)
                                     .Select(a => a.StreamIndex.ToString()).ToArray()
                                 : Array.Empty<string>();
                             var subtitleTracks = titleToSegmentMap.ContainsKey(tnum) 
-                                ? titleToSegmentMap[tnum].Subtitles
+                                ? titleToSegmentMap[tnum].SubtitleTrackDetails
                                     .Where(s => s.IsSelected)
                                     .Select(s => s.StreamIndex.ToString()).ToArray()
                                 : Array.Empty<string>();
                             var defaultAudio = titleToSegmentMap.ContainsKey(tnum) 
-                                ? titleToSegmentMap[tnum].Audio
+                                ? titleToSegmentMap[tnum].AudioTrackDetails
                                     .Where(a => a.IsDefaultOutput)
-                                    .OrderBy(a => a.AudioOrderPriority)
+                                    .OrderBy(a => a.TypeIndex)
                                     .Select(a => a.StreamIndex.ToString()).FirstOrDefault()
                                 : null;
                             string? defaultSubtitle = titleToSegmentMap.ContainsKey(tnum) 
-                                ? titleToSegmentMap[tnum].Subtitles
+                                ? titleToSegmentMap[tnum].SubtitleTrackDetails
                                     .Where(s => s.IsDefaultOutput)
                                     .Select(s => s.StreamIndex.ToString()).FirstOrDefault()
                                 : null;
                             
-                            await BackgroundMkvMerge(episodeFilePath, audioTracks, subtitleTracks, defaultAudio, defaultSubtitle, settings.MkvMergePath, cancellationToken, logger, progress, job);
+                            remuxOk = await BackgroundMkvMerge(episodeFilePath, audioTracks, subtitleTracks, defaultAudio, defaultSubtitle, settings.MkvMergePath, cancellationToken, logger, progress, job);
                         }
                         finally
                         {
-                            job.State = MkvJobState.Completed;
+                            MkvMergeJobTracker.Complete(job, remuxOk);
                         }
                     });
                 }
@@ -1878,7 +1897,6 @@ public static partial class RippingEngine
                     extraIndex++;
                     cancellationToken.ThrowIfCancellationRequested();
                     
-                    bool extraMonitoringActive = true;
                     long extraExpectedSize = titleSizes.ContainsKey(extraTitle) ? titleSizes[extraTitle] : 1000000000;
                     string extraDisplay = $"{showTitle} S{seasonPadded} D{discLabel} - Extra {extraIndex:D2}";
                     
@@ -1890,13 +1908,20 @@ public static partial class RippingEngine
                     });
                     
                     // Extras go into their own subfolder, which the episode file search above
-                    // excludes by name.
-                    var extraMonitorTask = Task.Run(() => MonitorExtraFileProgressAsync(extrasPath, progress, 0), cancellationToken);
+                    // excludes by name. The monitor adds the extras done so far to all episode
+                    // bytes and stops once extraMonitoringActive is cleared.
+                    titleContext.extraIndex = extraIndex;
+                    var extraMonitor = new ExtraRipState
+                    {
+                        extraExpectedSize = extraExpectedSize, extraMonitoringActive = true,
+                        extras = new ExtrasContext { extrasPath = extrasPath, completedBytesBeforeExtras = completedBytes - completedBytesBeforeExtras, titles = titleContext }
+                    };
+                    var extraMonitorTask = Task.Run(extraMonitor.MonitorExtraAsync, cancellationToken);
                     
                     // Rip extra to Extras folder
                     await RunProcessAsync(settings.MakeMKVPath, $"mkv {mkvDrive} {extraTitle} \"{extrasPath}\"", cancellationToken);
 
-                    extraMonitoringActive = false;
+                    extraMonitor.extraMonitoringActive = false;
                     await extraMonitorTask;
                     
                     completedBytes += extraExpectedSize;
@@ -2029,6 +2054,10 @@ public static partial class RippingEngine
             // With transcoding, files are moved and cleaned up after HandBrake runs
             if (!transcode)
             {
+                // Background remuxes of this disc's episodes finish before the files are moved
+                while (MkvMergeJobTracker.Snapshot().Any(j => j.CompletedAt == null && File.Exists(Path.Combine(tempPath, j.FileName))))
+                    await Task.Delay(500, cancellationToken);
+
                 // NO transcode - run FileBot now and clean up temp folder
                 if (!settings.SkipFileBot && !string.IsNullOrEmpty(settings.FileBotPath))
                 {
@@ -2233,8 +2262,8 @@ public static partial class RippingEngine
                 {
                     await telegramService.SendRipCompleteNotification(
                         showTitle,
-                        success: true,
-                        discLabel: discLabel,
+                        isTV: true,
+                        discNumber: discLabel,
                         season: season
                     );
                 }

@@ -670,9 +670,16 @@ public static partial class RippingEngine
                     bool ok = await ApplyTrackSelectionWithMkvMerge(tempFile, selectedTitleInfo, logger, progress, mkvJob);
                     MkvMergeJobTracker.Complete(mkvJob, ok);
                 }
-                // The disc is only ejected here on the non-transcode path; the transcode path
-                // leaves ejecting to EjectDrive after the extras.
+                // The disc is ejected here unless extras are still to be ripped; the background
+                // remux path and rips with extras leave ejecting to EjectDrive after the extras.
                 EjectBeforeTranscode();
+            }
+
+            // Ejects through the platform service's EjectDrive.
+            void EjectBeforeTranscode()
+            {
+                if (userSelectedExtras == null || userSelectedExtras.Count == 0)
+                    EjectDrive(drive, progress);
             }
         }
 
