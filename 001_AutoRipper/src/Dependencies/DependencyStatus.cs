@@ -168,8 +168,8 @@ namespace AutoRipper.Dependencies
             MacStandaloneCliNames = new[] { "HandBrakeCLI" },
             MacBrewFormula = "handbrake",
             LinuxCommands = new[] { "HandBrakeCLI" },
-            AptPackageCandidates = new[] { "handbrake-cinit" },
-            AptPackage = "handbrake-cinit",
+            AptPackageCandidates = new[] { "handbrake-cli" },
+            AptPackage = "handbrake-cli",
             AptRepo = "ppa:sample-builder/handbrake",
             ArchRepoPackage = "handbrake-cli",
             // `HandBrakeCLI --version` banner starts with "HandBrake X.Y.Z";

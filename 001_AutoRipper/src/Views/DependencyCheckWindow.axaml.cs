@@ -208,7 +208,7 @@ public partial class DependencyCheckWindow : Window
             {
                 // Installs run one at a time; each awaits its progress window before the next row
                 // starts.
-                result = await DependencyProgressWindow.RunAsync(this, row.Descriptor, row.Result, _checkService, automatic: false);
+                result = await DependencyProgressWindow.RunAsync(this, row.Descriptor, row.Result, _checkService, guiOnly: false);
             }
             catch (Exception ex)
             {

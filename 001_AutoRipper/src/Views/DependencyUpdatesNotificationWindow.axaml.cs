@@ -170,7 +170,7 @@ namespace AutoRipper.Views
             try
             {
                 var result = await DependencyProgressWindow.RunAsync(
-                    this, row.Descriptor, row.Result, _checkService, autoCloseOnSuccess: false);
+                    this, row.Descriptor, row.Result, _checkService, guiOnly: false);
 
                 // Keep the row's result current so the status shows the outcome.
                 row.Result = result;

@@ -283,12 +283,12 @@ public partial class SettingsWindow : Window
         if (cmbTVPattern.SelectedIndex == _tvPatterns.Count - 1)
             _settings.FileBotTVPattern = txtCustomTVPattern.Text ?? "";
         else if (cmbTVPattern.SelectedIndex >= 0)
-            _settings.FileBotTVPattern = _tvPatterns[cmbTVPattern.SelectedIndex].Pattern;
+            _settings.FileBotTVPattern = _tvPatterns[cmbTVPattern.SelectedIndex].pattern;
 
         if (cmbMoviePattern.SelectedIndex == _moviePatterns.Count - 1)
             _settings.FileBotMoviePattern = txtCustomMoviePattern.Text ?? "";
         else if (cmbMoviePattern.SelectedIndex >= 0)
-            _settings.FileBotMoviePattern = _moviePatterns[cmbMoviePattern.SelectedIndex].Pattern;
+            _settings.FileBotMoviePattern = _moviePatterns[cmbMoviePattern.SelectedIndex].pattern;
 
         _settings.Save();
 

@@ -40,9 +40,9 @@ public partial class SettingsWindow : Window
             var final = await DependencyProgressWindow.RunAsync(
                 owner: this,
                 descriptor: row.Descriptor,
-                initial: cached,
-                service: _depCheckService,
-                useTrayProgressFirst: false);
+                before: cached,
+                checkService: _depCheckService,
+                guiOnly: false);
 
             _depResults[row.Descriptor.Key] = final;
             ApplyResultToButton(btn, final);
