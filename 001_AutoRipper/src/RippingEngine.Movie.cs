@@ -18,91 +18,14 @@ namespace AutoRipper;
 public static partial class RippingEngine
 {
     /// <summary>
-    /// Rips one movie disc end to end: scan, title selection, main rip, extras rip, eject,
-    /// notification, then filing into the movie folder when not transcoding. Any failure is logged,
-    /// reported through progress and rethrown; the drive is always marked inactive again in the
-    /// finally block.
+    /// Runs the robot-mode info scan of the disc and parses it into the titles for the selection
+    /// dialog, with their sizes, the disc type and the largest title. A null movieTitle (multi-movie
+    /// disc) skips the OMDb runtime hint.
     /// </summary>
-    public static async Task RipMovieAsync(
-        Window owner,
-        string drive,
-        string movieTitle,
-        string movieYear,
-        bool transcode,
-        string handBrakePreset,
-        AppSettings settings,
-        IProgress<RipProgress>? progress = null,
-        CancellationToken cancellationToken = default)
+    private static async Task<(List<TitleInfo> allTitlesList, Dictionary<int,long> titleSizes, bool isBluray, int largestTitle)> ScanMovieDiscAsync(
+        AppSettings settings, string drive, string discArg, string? movieTitle, string movieYear, TaskLogger logger,
+        IProgress<RipProgress>? progress, CancellationToken cancellationToken)
     {
-        // Generate unique movie ID for tracking extras after main movie completes
-        string movieId = Regex.Replace(movieTitle, @"[^\w\d]+", "_") + "_" + movieYear;
-        
-        // Fall back to the system temp folder when no temp folder is configured
-        string tempFolder = settings.TempFolder;
-        // An empty TempFolder setting means the system temp folder is used for logs and rip
-        // output, and the transcode queue path keeps its default.
-        if (string.IsNullOrEmpty(tempFolder))
-        {
-            tempFolder = Path.Combine(Path.GetTempPath(), "AutoRipperTemp");
-        }
-        
-        // Declared outside the try so the catch and finally blocks can log and dispose it; it
-        // stays null if the logger constructor throws.
-        TaskLogger? logger = null;
-        Stopwatch taskStopwatch = Stopwatch.StartNew();
-        
-        try
-        {
-            // The log file is keyed by movieId, so ripping the same title and year twice writes to
-            // the same log identity.
-            logger = new TaskLogger(tempFolder, movieId, "Movie");
-            
-            // Initialize transcode queue with custom temp folder if specified
-            if (!string.IsNullOrEmpty(settings.TempFolder))
-            {
-                // Only an explicitly configured temp folder overrides the queue path; the system
-                // temp fallback above never does.
-                TranscodeQueueManager.SetQueuePathOverride(settings.TempFolder);
-            }
-            
-            logger.LogSeparator("TASK START");
-            logger.LogSettings(new Dictionary<string, string>
-            {
-                ["Movie"] = movieTitle,
-                ["Year"] = movieYear,
-                ["Drive"] = drive,
-                ["Transcode"] = transcode.ToString(),
-                ["Preset"] = handBrakePreset,
-                ["TempFolder"] = tempFolder,
-                ["MovieFolder"] = settings.MovieFolder
-            });
-            logger.LogSeparator("");
-            
-            // Marked active before any disc work; the finally block clears it on success, failure
-            // and cancellation alike.
-            SetDriveActive(drive, true);
-            logger.LogInfo("Drive marked as active");
-            GetMakeMKVDataPath(drive);
-        var stopwatch = Stopwatch.StartNew();
-        // The step count only feeds ReportProgress. The rip and the notification each advance
-        // currentStep, plus one more after the main movie is renamed.
-        int totalSteps = transcode ? 4 : 3;
-        int currentStep = 0;
-
-        // Create unique temp folder for each movie rip to avoid conflicts with multiple drives
-        string safeMovieName = Regex.Replace(movieTitle, @"[^\w\d]+", "_");
-        // Each title and year gets its own subfolder, so rips running at the same time on several
-        // drives do not pick up each other's MKV files. For "Blade Runner" and 1982 this gives
-        // "Blade_Runner_1982".
-        string movieTempPath = Path.Combine(tempFolder, safeMovieName + "_" + movieYear);
-        // This is only the expected name; after the rip it is replaced by the path the ripped file
-        // actually ended up at.
-        string tempFile = Path.Combine(movieTempPath, $"{movieTitle} - {movieYear}.mkv");
-
-        // Ensure temp folder exists
-        Directory.CreateDirectory(movieTempPath);
-
-        string discArg = drive;
         progress?.Report(new RipProgress { PercentComplete = 0, Elapsed = TimeSpan.Zero, StatusMessage = "Scanning disc..." });
 
         // A single robot-mode info scan; every later parser reads this same output, so the disc is
@@ -394,8 +317,8 @@ public static partial class RippingEngine
         int largestTitle = titleSizes.OrderByDescending(kv=>kv.Value).First().Key;
 
         // The online runtime is attached only to the preselected title, as a hint in the selection
-        // dialog.
-        string? omdbRuntime = await FetchOmdbRuntimeAsync(movieTitle, movieYear, progress);
+        // dialog. Without a movie title (a multi-movie disc) there is no lookup.
+        string? omdbRuntime = movieTitle != null ? await FetchOmdbRuntimeAsync(movieTitle, movieYear, progress) : "";
 
         // Get detailed stream info for all titles
         var (audioDetailed, subDetailed) = ParseDetailedStreamInfo(scanOutput);
@@ -427,6 +350,97 @@ public static partial class RippingEngine
             PopulateTitleTrackDetails(titleInfo, audioDetailed, subDetailed);
             allTitlesList.Add(titleInfo);
         }
+
+        return (allTitlesList, titleSizes, isBluray, largestTitle);
+    }
+
+    /// <summary>
+    /// Rips one movie disc end to end: scan, title selection, main rip, extras rip, eject,
+    /// notification, then filing into the movie folder when not transcoding. Any failure is logged,
+    /// reported through progress and rethrown; the drive is always marked inactive again in the
+    /// finally block.
+    /// </summary>
+    public static async Task RipMovieAsync(
+        Window owner,
+        string drive,
+        string movieTitle,
+        string movieYear,
+        bool transcode,
+        string handBrakePreset,
+        AppSettings settings,
+        IProgress<RipProgress>? progress = null,
+        CancellationToken cancellationToken = default)
+    {
+        // Generate unique movie ID for tracking extras after main movie completes
+        string movieId = Regex.Replace(movieTitle, @"[^\w\d]+", "_") + "_" + movieYear;
+        
+        // Fall back to the system temp folder when no temp folder is configured
+        string tempFolder = settings.TempFolder;
+        // An empty TempFolder setting means the system temp folder is used for logs and rip
+        // output, and the transcode queue path keeps its default.
+        if (string.IsNullOrEmpty(tempFolder))
+        {
+            tempFolder = Path.Combine(Path.GetTempPath(), "AutoRipperTemp");
+        }
+        
+        // Declared outside the try so the catch and finally blocks can log and dispose it; it
+        // stays null if the logger constructor throws.
+        TaskLogger? logger = null;
+        Stopwatch taskStopwatch = Stopwatch.StartNew();
+        
+        try
+        {
+            // The log file is keyed by movieId, so ripping the same title and year twice writes to
+            // the same log identity.
+            logger = new TaskLogger(tempFolder, movieId, "Movie");
+            
+            // Initialize transcode queue with custom temp folder if specified
+            if (!string.IsNullOrEmpty(settings.TempFolder))
+            {
+                // Only an explicitly configured temp folder overrides the queue path; the system
+                // temp fallback above never does.
+                TranscodeQueueManager.SetQueuePathOverride(settings.TempFolder);
+            }
+            
+            logger.LogSeparator("TASK START");
+            logger.LogSettings(new Dictionary<string, string>
+            {
+                ["Movie"] = movieTitle,
+                ["Year"] = movieYear,
+                ["Drive"] = drive,
+                ["Transcode"] = transcode.ToString(),
+                ["Preset"] = handBrakePreset,
+                ["TempFolder"] = tempFolder,
+                ["MovieFolder"] = settings.MovieFolder
+            });
+            logger.LogSeparator("");
+            
+            // Marked active before any disc work; the finally block clears it on success, failure
+            // and cancellation alike.
+            SetDriveActive(drive, true);
+            logger.LogInfo("Drive marked as active");
+            GetMakeMKVDataPath(drive);
+        var stopwatch = Stopwatch.StartNew();
+        // The step count only feeds ReportProgress. The rip and the notification each advance
+        // currentStep, plus one more after the main movie is renamed.
+        int totalSteps = transcode ? 4 : 3;
+        int currentStep = 0;
+
+        // Create unique temp folder for each movie rip to avoid conflicts with multiple drives
+        string safeMovieName = Regex.Replace(movieTitle, @"[^\w\d]+", "_");
+        // Each title and year gets its own subfolder, so rips running at the same time on several
+        // drives do not pick up each other's MKV files. For "Blade Runner" and 1982 this gives
+        // "Blade_Runner_1982".
+        string movieTempPath = Path.Combine(tempFolder, safeMovieName + "_" + movieYear);
+        // This is only the expected name; after the rip it is replaced by the path the ripped file
+        // actually ended up at.
+        string tempFile = Path.Combine(movieTempPath, $"{movieTitle} - {movieYear}.mkv");
+
+        // Ensure temp folder exists
+        Directory.CreateDirectory(movieTempPath);
+
+        string discArg = drive;
+        var (allTitlesList, titleSizes, isBluray, largestTitle) = await ScanMovieDiscAsync(settings, drive, discArg, movieTitle, movieYear, logger, progress, cancellationToken);
 
         // SHOW TITLE SELECTION DIALOG with movie parameters
         var (userSelectedMovies, selectedExtras, _) = await ShowTitleSelectionDialogAsync(owner, allTitlesList, new List<int> { largestTitle }, progress, true, 1, drive, isBluray);
@@ -892,169 +906,7 @@ public static partial class RippingEngine
         // When transcoding, the files stay in temp, and filing them is left to the transcode path.
         if (!transcode)
         {
-            // NO TRANSCODE - move to movie folder
-            if (!settings.SkipFileBot && !string.IsNullOrEmpty(settings.FileBotPath))
-            {
-                progress?.Report(new RipProgress { StatusMessage = $"Running FileBot to organize movie..." });
-                var safeMoviePattern = settings.FileBotMoviePattern.Replace("\"", "\\\"");
-                // Quotes in the user's pattern are escaped so they cannot end the quoted argument
-                // early.
-                string fbArgs = $"-rename \"{tempFile}\" --db TheMovieDB --format \"{safeMoviePattern}\" --output \"{settings.MovieFolder}\" --action move --conflict replace";
-                string fbRes = await RunProcessAsync(settings.FileBotPath, fbArgs, cancellationToken);
-                
-                // Success is judged only by the absence of "Failed" or "Error" in the output text;
-                // the exit code is not checked.
-                if (!fbRes.Contains("Failed") && !fbRes.Contains("Error"))
-                {
-                    progress?.Report(new RipProgress { StatusMessage = $"FileBot completed successfully" });
-                    
-                    // Double-check: ensure temp file was actually moved
-                    if (File.Exists(tempFile))
-                    {
-                        progress?.Report(new RipProgress { StatusMessage = $"WARNING: Movie file not moved by FileBot" });
-                    }
-                    
-                    // Handle extras with retry - use FileBot destination folder explicitly
-                    string fileBotExtrasPath = Path.Combine(movieTempPath, "Extras");
-                    if (Directory.Exists(fileBotExtrasPath))
-                    {
-                        logger?.LogInfo("Finding FileBot destination folder for extras (with retry)...");
-                        progress?.Report(new RipProgress { StatusMessage = $"Finding FileBot destination folder for extras..." });
-                        // The extras go next to wherever FileBot put the movie, since its naming
-                        // pattern decides that folder.
-                        string fileBotDestinationFolder = await FindFileBotDestinationFolderWithRetry(movieTitle, movieYear, settings.MovieFolder, fbRes, progress, logger);
-                        string extrasDestination = Path.Combine(fileBotDestinationFolder, "Extras");
-                        logger?.LogInfo("FileBot destination found: " + fileBotDestinationFolder);
-                        logger?.LogInfo("Extras will be moved to: " + extrasDestination);
-                        Console.WriteLine("[DEBUG] Using FileBot destination for extras: " + extrasDestination);
-                        
-                        string[] extraFiles = Directory.GetFiles(fileBotExtrasPath, "*.mkv");
-                        int successCount = 0;
-                        int failCount = 0;
-                        foreach (var extra in extraFiles)
-                        {
-                            if (await MoveExtraWithRetry(extra, extrasDestination, progress, logger, cancellationToken))
-                            {
-                                successCount++;
-                            }
-                            else
-                            {
-                                failCount++;
-                            }
-                        }
-                        
-                        // Report final status to user
-                        if (failCount > 0)
-                        {
-                            logger?.LogWarning($"Extras move complete: {successCount} succeeded, {failCount} failed");
-                            progress?.Report(new RipProgress { StatusMessage = $"Extras: {successCount} moved, {failCount} failed (check logs)" });
-                        }
-                        else
-                        {
-                            logger?.LogInfo($"All {successCount} extras moved successfully");
-                            progress?.Report(new RipProgress { StatusMessage = $"All {successCount} extras moved successfully" });
-                        }
-                    }
-                }
-                else
-                {
-                    // FileBot failed, manual move
-                    if (File.Exists(tempFile))
-                    {
-                        progress?.Report(new RipProgress { StatusMessage = $"FileBot failed, using manual organization" });
-                        var movieFolderName = $"{movieTitle} ({movieYear})";
-                        var movieFolder = Path.Combine(settings.MovieFolder, movieFolderName);
-                        Directory.CreateDirectory(movieFolder);
-                        var movieDest = Path.Combine(movieFolder, $"{movieTitle} ({movieYear}).mkv");
-                        await SafeMoveAsync(tempFile, movieDest, progress, cancellationToken);
-                        progress?.Report(new RipProgress { StatusMessage = $"Moved movie to {movieDest}" });
-                        
-                        // Move the extras folder to the movie folder
-                        string extrasSourcePath = Path.Combine(movieTempPath, "Extras");
-                        if (Directory.Exists(extrasSourcePath))
-                        {
-                            var extrasDest = Path.Combine(movieFolder, "Extras");
-                            Directory.CreateDirectory(extrasDest);
-                            
-                            string[] extraFiles = Directory.GetFiles(extrasSourcePath, "*.mkv");
-                            foreach (var extra in extraFiles)
-                            {
-                                var destPath = Path.Combine(extrasDest, Path.GetFileName(extra));
-                                await SafeMoveAsync(extra, destPath, progress, cancellationToken);
-                                progress?.Report(new RipProgress { StatusMessage = $"Moved extra: {Path.GetFileName(extra)}" });
-                            }
-                        }
-                    }
-                    else
-                    {
-                        // File was moved (either by FileBot or safety logic), but original location might have failed
-                        // Try to find the movie directory for extras using FileBot destination
-                        logger?.LogInfo("FileBot moved movie successfully, finding destination for extras...");
-                        progress?.Report(new RipProgress { StatusMessage = $"FileBot completed, moving extras..." });
-                        string foundMovieDir = await FindFileBotDestinationFolderWithRetry(movieTitle, movieYear, settings.MovieFolder, fbRes, progress, logger);
-                        logger?.LogInfo("Found FileBot destination: " + foundMovieDir);
-                        
-                        // Move the extras folder to the movie folder
-                        string extrasSourcePath = Path.Combine(movieTempPath, "Extras");
-                        if (Directory.Exists(extrasSourcePath))
-                        {
-                            var extrasDest = Path.Combine(foundMovieDir, "Extras");
-                            Directory.CreateDirectory(extrasDest);
-                            
-                            string[] extraFiles = Directory.GetFiles(extrasSourcePath, "*.mkv");
-                            foreach (var extra in extraFiles)
-                            {
-                                var destPath = Path.Combine(extrasDest, Path.GetFileName(extra));
-                                await SafeMoveAsync(extra, destPath, progress, cancellationToken);
-                                progress?.Report(new RipProgress { StatusMessage = $"Moved extra: {Path.GetFileName(extra)}" });
-                            }
-                        }
-                    }
-                }
-            }
-            else
-            {
-                // No FileBot or skipped - manual move
-                var movieFolderName = $"{movieTitle} ({movieYear})";
-                var movieFolder = Path.Combine(settings.MovieFolder, movieFolderName);
-                Directory.CreateDirectory(movieFolder);
-
-                var movieDest = Path.Combine(movieFolder, $"{movieTitle} ({movieYear}).mkv");
-                await SafeMoveAsync(tempFile, movieDest, progress, cancellationToken);
-                progress?.Report(new RipProgress { StatusMessage = $"Moved movie to {movieDest}" });
-                
-                // Move extras
-                string extrasSourcePath = Path.Combine(movieTempPath, "Extras");
-                if (Directory.Exists(extrasSourcePath))
-                {
-                    
-                    var extrasDest = Path.Combine(movieFolder, "Extras");
-                    Directory.CreateDirectory(extrasDest);
-                    
-                    string[] extraFiles = Directory.GetFiles(extrasSourcePath, "*.mkv");
-                    foreach (var extra in extraFiles)
-                    {
-                        var destPath = Path.Combine(extrasDest, Path.GetFileName(extra));
-                        await SafeMoveAsync(extra, destPath, progress, cancellationToken);
-                        progress?.Report(new RipProgress { StatusMessage = $"Moved extra: {Path.GetFileName(extra)}" });
-                    }
-                }
-            
-                // Clean up temp folder
-                try 
-                { 
-                    // The temp folder is deleted only when no media or subtitle files are left, so
-                    // nothing that failed to move is lost.
-                    int remaining = Directory.EnumerateFiles(movieTempPath, "*.*", SearchOption.AllDirectories).Count(p =>
-                        p.EndsWith(".mkv", StringComparison.OrdinalIgnoreCase) ||
-                        p.EndsWith(".srt", StringComparison.OrdinalIgnoreCase) ||
-                        p.EndsWith(".ass", StringComparison.OrdinalIgnoreCase) ||
-                        p.EndsWith(".sub", StringComparison.OrdinalIgnoreCase));
-                    if (remaining == 0)
-                        Directory.Delete(movieTempPath, recursive: true); 
-                } 
-                catch { }
-            }
+            await FileMovieAsync(tempFile, movieTempPath, movieTitle, movieYear, settings, logger, progress, cancellationToken);
         }
         }
         catch (Exception ex)
@@ -1078,6 +930,178 @@ public static partial class RippingEngine
                 logger.LogTaskEnd(success: true, taskStopwatch.Elapsed);
                 logger.Dispose();
             }
+        }
+    }
+
+    /// <summary>
+    /// Files a ripped movie (and its Extras folder, if any) into the movie folder: with FileBot when
+    /// set up, else by moving it to MovieFolder/Title (Year)/Title (Year).mkv.
+    /// </summary>
+    private static async Task FileMovieAsync(string tempFile, string movieTempPath, string movieTitle, string movieYear,
+        AppSettings settings, TaskLogger? logger, IProgress<RipProgress>? progress, CancellationToken cancellationToken)
+    {
+        // NO TRANSCODE - move to movie folder
+        if (!settings.SkipFileBot && !string.IsNullOrEmpty(settings.FileBotPath))
+        {
+            progress?.Report(new RipProgress { StatusMessage = $"Running FileBot to organize movie..." });
+            var safeMoviePattern = settings.FileBotMoviePattern.Replace("\"", "\\\"");
+            // Quotes in the user's pattern are escaped so they cannot end the quoted argument
+            // early.
+            string fbArgs = $"-rename \"{tempFile}\" --db TheMovieDB --format \"{safeMoviePattern}\" --output \"{settings.MovieFolder}\" --action move --conflict replace";
+            string fbRes = await RunProcessAsync(settings.FileBotPath, fbArgs, cancellationToken);
+            
+            // Success is judged only by the absence of "Failed" or "Error" in the output text;
+            // the exit code is not checked.
+            if (!fbRes.Contains("Failed") && !fbRes.Contains("Error"))
+            {
+                progress?.Report(new RipProgress { StatusMessage = $"FileBot completed successfully" });
+                
+                // Double-check: ensure temp file was actually moved
+                if (File.Exists(tempFile))
+                {
+                    progress?.Report(new RipProgress { StatusMessage = $"WARNING: Movie file not moved by FileBot" });
+                }
+                
+                // Handle extras with retry - use FileBot destination folder explicitly
+                string fileBotExtrasPath = Path.Combine(movieTempPath, "Extras");
+                if (Directory.Exists(fileBotExtrasPath))
+                {
+                    logger?.LogInfo("Finding FileBot destination folder for extras (with retry)...");
+                    progress?.Report(new RipProgress { StatusMessage = $"Finding FileBot destination folder for extras..." });
+                    // The extras go next to wherever FileBot put the movie, since its naming
+                    // pattern decides that folder.
+                    string fileBotDestinationFolder = await FindFileBotDestinationFolderWithRetry(movieTitle, movieYear, settings.MovieFolder, fbRes, progress, logger);
+                    string extrasDestination = Path.Combine(fileBotDestinationFolder, "Extras");
+                    logger?.LogInfo("FileBot destination found: " + fileBotDestinationFolder);
+                    logger?.LogInfo("Extras will be moved to: " + extrasDestination);
+                    Console.WriteLine("[DEBUG] Using FileBot destination for extras: " + extrasDestination);
+                    
+                    string[] extraFiles = Directory.GetFiles(fileBotExtrasPath, "*.mkv");
+                    int successCount = 0;
+                    int failCount = 0;
+                    foreach (var extra in extraFiles)
+                    {
+                        if (await MoveExtraWithRetry(extra, extrasDestination, progress, logger, cancellationToken))
+                        {
+                            successCount++;
+                        }
+                        else
+                        {
+                            failCount++;
+                        }
+                    }
+                    
+                    // Report final status to user
+                    if (failCount > 0)
+                    {
+                        logger?.LogWarning($"Extras move complete: {successCount} succeeded, {failCount} failed");
+                        progress?.Report(new RipProgress { StatusMessage = $"Extras: {successCount} moved, {failCount} failed (check logs)" });
+                    }
+                    else
+                    {
+                        logger?.LogInfo($"All {successCount} extras moved successfully");
+                        progress?.Report(new RipProgress { StatusMessage = $"All {successCount} extras moved successfully" });
+                    }
+                }
+            }
+            else
+            {
+                // FileBot failed, manual move
+                if (File.Exists(tempFile))
+                {
+                    progress?.Report(new RipProgress { StatusMessage = $"FileBot failed, using manual organization" });
+                    var movieFolderName = $"{movieTitle} ({movieYear})";
+                    var movieFolder = Path.Combine(settings.MovieFolder, movieFolderName);
+                    Directory.CreateDirectory(movieFolder);
+                    var movieDest = Path.Combine(movieFolder, $"{movieTitle} ({movieYear}).mkv");
+                    await SafeMoveAsync(tempFile, movieDest, progress, cancellationToken);
+                    progress?.Report(new RipProgress { StatusMessage = $"Moved movie to {movieDest}" });
+                    
+                    // Move the extras folder to the movie folder
+                    string extrasSourcePath = Path.Combine(movieTempPath, "Extras");
+                    if (Directory.Exists(extrasSourcePath))
+                    {
+                        var extrasDest = Path.Combine(movieFolder, "Extras");
+                        Directory.CreateDirectory(extrasDest);
+                        
+                        string[] extraFiles = Directory.GetFiles(extrasSourcePath, "*.mkv");
+                        foreach (var extra in extraFiles)
+                        {
+                            var destPath = Path.Combine(extrasDest, Path.GetFileName(extra));
+                            await SafeMoveAsync(extra, destPath, progress, cancellationToken);
+                            progress?.Report(new RipProgress { StatusMessage = $"Moved extra: {Path.GetFileName(extra)}" });
+                        }
+                    }
+                }
+                else
+                {
+                    // File was moved (either by FileBot or safety logic), but original location might have failed
+                    // Try to find the movie directory for extras using FileBot destination
+                    logger?.LogInfo("FileBot moved movie successfully, finding destination for extras...");
+                    progress?.Report(new RipProgress { StatusMessage = $"FileBot completed, moving extras..." });
+                    string foundMovieDir = await FindFileBotDestinationFolderWithRetry(movieTitle, movieYear, settings.MovieFolder, fbRes, progress, logger);
+                    logger?.LogInfo("Found FileBot destination: " + foundMovieDir);
+                    
+                    // Move the extras folder to the movie folder
+                    string extrasSourcePath = Path.Combine(movieTempPath, "Extras");
+                    if (Directory.Exists(extrasSourcePath))
+                    {
+                        var extrasDest = Path.Combine(foundMovieDir, "Extras");
+                        Directory.CreateDirectory(extrasDest);
+                        
+                        string[] extraFiles = Directory.GetFiles(extrasSourcePath, "*.mkv");
+                        foreach (var extra in extraFiles)
+                        {
+                            var destPath = Path.Combine(extrasDest, Path.GetFileName(extra));
+                            await SafeMoveAsync(extra, destPath, progress, cancellationToken);
+                            progress?.Report(new RipProgress { StatusMessage = $"Moved extra: {Path.GetFileName(extra)}" });
+                        }
+                    }
+                }
+            }
+        }
+        else
+        {
+            // No FileBot or skipped - manual move
+            var movieFolderName = $"{movieTitle} ({movieYear})";
+            var movieFolder = Path.Combine(settings.MovieFolder, movieFolderName);
+            Directory.CreateDirectory(movieFolder);
+
+            var movieDest = Path.Combine(movieFolder, $"{movieTitle} ({movieYear}).mkv");
+            await SafeMoveAsync(tempFile, movieDest, progress, cancellationToken);
+            progress?.Report(new RipProgress { StatusMessage = $"Moved movie to {movieDest}" });
+            
+            // Move extras
+            string extrasSourcePath = Path.Combine(movieTempPath, "Extras");
+            if (Directory.Exists(extrasSourcePath))
+            {
+                
+                var extrasDest = Path.Combine(movieFolder, "Extras");
+                Directory.CreateDirectory(extrasDest);
+                
+                string[] extraFiles = Directory.GetFiles(extrasSourcePath, "*.mkv");
+                foreach (var extra in extraFiles)
+                {
+                    var destPath = Path.Combine(extrasDest, Path.GetFileName(extra));
+                    await SafeMoveAsync(extra, destPath, progress, cancellationToken);
+                    progress?.Report(new RipProgress { StatusMessage = $"Moved extra: {Path.GetFileName(extra)}" });
+                }
+            }
+        
+            // Clean up temp folder
+            try 
+            { 
+                // The temp folder is deleted only when no media or subtitle files are left, so
+                // nothing that failed to move is lost.
+                int remaining = Directory.EnumerateFiles(movieTempPath, "*.*", SearchOption.AllDirectories).Count(p =>
+                    p.EndsWith(".mkv", StringComparison.OrdinalIgnoreCase) ||
+                    p.EndsWith(".srt", StringComparison.OrdinalIgnoreCase) ||
+                    p.EndsWith(".ass", StringComparison.OrdinalIgnoreCase) ||
+                    p.EndsWith(".sub", StringComparison.OrdinalIgnoreCase));
+                if (remaining == 0)
+                    Directory.Delete(movieTempPath, recursive: true); 
+            } 
+            catch { }
         }
     }
 }
