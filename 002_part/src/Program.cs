@@ -3161,8 +3161,9 @@ class Program
                         // Lines are compared by a key with the leading slashes stripped, trimmed,
                         // and compared case-insensitively. So "//TV|a|b" written by this process
                         // and "TV|a|b" still in the file count as the same entry, and only the
-                        // caller's version is kept.
-                        string currentKey = currentLine.TrimStart('/').Trim();
+                        // caller's version is kept. This worker's own "//PROCESSING:<pid>//"
+                        // claim is stripped too, so its claimed line is not kept beside the "//" one.
+                        string currentKey = currentLine.Replace($"//PROCESSING:{Process.GetCurrentProcess().Id}//", "").TrimStart('/').Trim();
                         
                         // Check if this line is already in our save list
                         bool alreadyInOurList = false;
