@@ -1786,6 +1786,10 @@ public static partial class RippingEngine
                 string episodeFilePath = targetPath;
                 int episodeNumberForLog = episodeIndex;
 
+                // Queued for transcoding once the file is final: after the background remux, or now.
+                var episodeForQueue = new EpisodeRipState { episodeFilePath = episodeFilePath, episodeNumberForLog = episodeNumberForLog,
+                    titles = new TitleContext { rip = new RipContext { progress = progress, settings = settings, transcode = transcode, handBrakePreset = handBrakePreset, logger = logger } } };
+
                 // ========== BACKGROUND AUDIO/SUBTITLE REMUX ==========
                 // Do NOT block next episode. Run the remux in the background.
                 if (needsTrackSelection && File.Exists(episodeFilePath))
@@ -1830,8 +1834,13 @@ public static partial class RippingEngine
                         finally
                         {
                             job.State = MkvJobState.Completed;
+                            episodeForQueue.QueueForTranscode();
                         }
                     });
+                }
+                else
+                {
+                    episodeForQueue.QueueForTranscode();
                 }
                 
                 // The byte total advances only for titles that reached this point. Skipped titles
@@ -1949,11 +1958,9 @@ public static partial class RippingEngine
                                 preset: handBrakePreset,
                                 inputFile: renamedPath,
                                 outputFolder: settings.TVFolder,
-                                handbrakePath: settings.HandBrakePath,
-                                filebotPath: "",
-                                log: null,
-                                onSuccess: null,
-                                fileBotDestCacheKey: keyForTv);
+                                handBrakePath: settings.HandBrakePath,
+                                fileBotPath: "",
+                                extrasParentFolder: keyForTv);
                             
                             progress?.Report(new RipProgress { StatusMessage = $"TV extra {extraIndex} queued immediately (destination known)" });
                             

@@ -660,6 +660,7 @@ public static partial class RippingEngine
                     // that the finally block disposes.
                     bool ok = await ApplyTrackSelectionWithMkvMerge(mergePath, titleForMerge, logger, progress, mkvJob);
                     MkvMergeJobTracker.Complete(mkvJob, ok);
+                    QueueMovieTranscode(settings, transcode, handBrakePreset, mergePath, 1, progress);
                 });
             }
             else
@@ -673,6 +674,8 @@ public static partial class RippingEngine
                 // The disc is only ejected here on the non-transcode path; the transcode path
                 // leaves ejecting to EjectDrive after the extras.
                 EjectBeforeTranscode();
+                // Queued only when transcoding (after the remux when one was needed).
+                QueueMovieTranscode(settings, transcode, handBrakePreset, tempFile, 1, progress);
             }
         }
 

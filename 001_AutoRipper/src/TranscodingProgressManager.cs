@@ -129,6 +129,9 @@ public class TranscodingProgressManager
             
             foreach (var line in lines)
             {
+                // A queue worker appends every job to one log, so a later job's start outranks an
+                // earlier job's completion.
+                if (line.Contains("========== TRANSCODING START ==========")) return false;
                 if (line.Contains("##PROGRESS##COMPLETE##") || 
                     line.Contains("##PROGRESS##TRANSCODING_COMPLETE##"))
                 {
@@ -178,6 +181,8 @@ public class TranscodingProgressManager
                     // marker.
                     while ((line = reader.ReadLine()) != null)
                     {
+                        // The next job of the same worker starts in this log: it is not complete.
+                        if (line.Contains("========== TRANSCODING START ==========")) foundCompletion = false;
                         // Look for our special format: ##PROGRESS##TYPE##VALUE##
                         var match = Regex.Match(line, @"##PROGRESS##(.+?)##(.+?)##");
                         if (match.Success)

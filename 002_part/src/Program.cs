@@ -271,6 +271,7 @@ class Program
     private static async Task<int> ProcessSingleItem(string[] args)
     {
         string logFile = "";
+        _progressLogFile = "";
         bool inQueueMode = false;
         try
         {
@@ -401,6 +402,7 @@ class Program
                 Console.WriteLine($"[DEBUG] Writing log to: {logFile}");
             }
 
+            _progressLogFile = logFile;
             SendProgress("STATUS", "Starting transcoder");
 
             AppendLog(logFile, "");
@@ -1234,7 +1236,13 @@ class Program
     private static void SendProgress(string type, string data)
     {
         Console.WriteLine($"##PROGRESS##{type}##{data}##");
+        // The GUI follows the job's log, not stdout, so the markers go there as well.
+        if (!string.IsNullOrEmpty(_progressLogFile))
+            AppendLogSafe(_progressLogFile, $"##PROGRESS##{type}##{data}##");
     }
+
+    /// <summary>The log of the job being run, once known.</summary>
+    private static string _progressLogFile = "";
 
     private static async Task<int> RunHandBrakeWithProgress(string exe, string args, string logFile, int fileNumber)
     {

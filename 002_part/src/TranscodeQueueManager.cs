@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 
-public static class TranscodeQueueManager
+public static partial class TranscodeQueueManager
 {
     private static string? _queuePathOverride = null;
 
@@ -95,6 +95,33 @@ public static class TranscodeQueueManager
         {
             Console.WriteLine("[WARNING] Could not remove lock file: " + ex.Message);
         }
+    }
+
+    /// <summary>
+    /// Transcoders run under the process name AutoRipperTranscoder. The lock file only names the
+    /// last queue worker started and stays behind when a worker is killed (the watchdog's
+    /// Environment.Exit skips its cleanup), so the count comes from the running processes.
+    /// </summary>
+    public static int GetRunningTranscoderCount()
+    {
+        return System.Diagnostics.Process.GetProcessesByName("AutoRipperTranscoder").Length;
+    }
+
+    /// <summary>
+    /// Jobs not yet finished: pending lines and "//PROCESSING:" lines.
+    /// </summary>
+    public static int GetQueueLength()
+    {
+        string queueFile = QueueFile;
+        if (!File.Exists(queueFile))
+            return 0;
+        int count = 0;
+        foreach (string line in File.ReadAllLines(queueFile))
+        {
+            if (!string.IsNullOrWhiteSpace(line) && (!line.StartsWith("//") || line.StartsWith("//PROCESSING:")))
+                count++;
+        }
+        return count;
     }
 
     public static void AddToQueue(
