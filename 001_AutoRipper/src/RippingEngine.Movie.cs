@@ -674,6 +674,7 @@ public static partial class RippingEngine
                     // that the finally block disposes.
                     bool ok = await ApplyTrackSelectionWithMkvMerge(mergePath, titleForMerge, logger, progress, mkvJob);
                     MkvMergeJobTracker.Complete(mkvJob, ok);
+                    QueueMovieTranscode(settings, transcode, handBrakePreset, mergePath, 1, progress);
                 });
             }
             else
@@ -687,6 +688,8 @@ public static partial class RippingEngine
                 // The disc is ejected here unless extras are still to be ripped; the background
                 // remux path and rips with extras leave ejecting to EjectDrive after the extras.
                 EjectBeforeTranscode();
+                // Queued only when transcoding (after the remux when one was needed).
+                QueueMovieTranscode(settings, transcode, handBrakePreset, tempFile, 1, progress);
             }
 
             // Ejects through the platform service's EjectDrive.
