@@ -111,6 +111,8 @@ public static class AppUpdater
     {
         var psi = new ProcessStartInfo(fileName) { UseShellExecute = false, CreateNoWindow = true };
         foreach (var arg in args) psi.ArgumentList.Add(arg);
+        // The restarted program starts normally: a --no-license session's switch is not handed on.
+        psi.Environment.Remove("SKIP_LICENSE_CHECK");
         using var process = Process.Start(psi) ?? throw new InvalidOperationException($"{fileName} could not be started.");
         await Task.Delay(500);
         Environment.Exit(0);
