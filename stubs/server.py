@@ -38,11 +38,14 @@ def archive(name, version):
 class H(BaseHTTPRequestHandler):
     protocol_version = 'HTTP/1.1'
 
-    def send(self, code, body, ctype='application/json'):
+    def send(self, code, body, ctype='application/json', pieces=1):
         if not isinstance(body, bytes): body = json.dumps(body).encode()
         self.send_response(code); self.send_header('Content-Type', ctype); self.send_header('Content-Length', str(len(body)))
         self.end_headers()
-        if self.command != 'HEAD': self.wfile.write(body)
+        n = max(1, -(-len(body) // pieces))
+        for i in range(0, len(body) if self.command != 'HEAD' else 0, n):
+            if pieces > 1: time.sleep(0.15)
+            self.wfile.write(body[i:i + n])
 
     def body(self):
         if 'chunked' in self.headers.get('Transfer-Encoding', ''):
@@ -97,7 +100,8 @@ class H(BaseHTTPRequestHandler):
             return self.send(200, {'version': u['version'], 'mandatory': u['mandatory'], 'notes': u['notes'],
                                    'downloads': {k: url + v for k, v in u['files'].items()}})
         name = path[len('/downloads/'):] if path.startswith('/downloads/') else None
-        if name in u['files'].values(): return self.send(200, archive(name, u['version']), 'application/octet-stream')
+        # sent in ten pieces over about 1.5 s, so the program's download progress is seen moving
+        if name in u['files'].values(): return self.send(200, archive(name, u['version']), 'application/octet-stream', 10)
         return False
 
     def tvdb(self):
