@@ -97,7 +97,7 @@ public partial class SettingsWindow : Window
         Background = new SolidColorBrush(Color.FromUInt32(0xFF2B2B2B));
 
         // Application paths
-        btnCheckAllDependencies = new Button { Name = "btnCheckAllDependencies", Content = "Check for dependency updates", MinWidth = 220 };
+        btnCheckAllDependencies = new Button { Name = "btnCheckAllDependencies", Content = "Check for dependency updates", Width = 220 };
         chkCheckDependencyUpdatesOnStartup = new CheckBox
         {
             Name = "chkCheckDependencyUpdatesOnStartup",
