@@ -84,7 +84,7 @@ public class StartupRecoveryTests : IDisposable
     }
 
     [Fact]
-    public void WithoutAQueueFileTheNewestSettledTempCopyIsRestored()
+    public void OldTempCopiesAreDeletedAndWithoutAQueueFileTheNewestSettledOneIsRestored()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(QueueFile)!);
         void Tmp(string suffix, string line, int minutesOld)
@@ -95,8 +95,12 @@ public class StartupRecoveryTests : IDisposable
         Tmp(".tmp", "older", 20);
         Tmp(".tmp.1", "newest settled", 10);
         Tmp(".tmp.2", "still being written", 1);
+        Tmp(".tmp.dead.42", "left by a crash", 120); // past the clean-up's hour
         string log = StartProgram();
         Assert.True(File.Exists(QueueFile), log);
         Assert.Equal(["newest settled"], File.ReadAllLines(QueueFile));
+        Assert.Contains("Deleted orphaned temp file: AutoRipper_TranscodeQueue.txt.tmp.dead.42", log);
+        Assert.False(File.Exists(QueueFile + ".tmp.dead.42"));
+        Assert.True(File.Exists(QueueFile + ".tmp"), log);
     }
 }
