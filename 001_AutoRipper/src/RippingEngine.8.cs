@@ -293,44 +293,24 @@ namespace AutoRipper
         /// [MOVE] line, else the newest episode file or season folder of the show in the TV folder.
         /// Five tries, 2 s apart; then TV folder/show/Season N.
         /// </summary>
-        private static async Task<string> FindFileBotTVDestinationFolderWithRetry(string showTitle, int season, string tvFolder,
+        private static Task<string> FindFileBotTVDestinationFolderWithRetry(string showTitle, int season, string tvFolder,
             string fileBotOutput, IProgress<RipProgress>? progress, TaskLogger? logger)
         {
-            string? reported = ExtractFileBotDestinationFolder(fileBotOutput);
-            for (int attempt = 1; attempt <= 5; attempt++)
+            return WaitForFileBotDestinationAsync(ExtractFileBotDestinationFolder(fileBotOutput), tvFolder, "TV", "Waiting for FileBot TV destination", () =>
             {
-                if (!string.IsNullOrEmpty(reported) && Directory.Exists(reported))
-                    return reported;
-                try
+                foreach (var showFolder in Directory.GetDirectories(tvFolder).Where(d => IsShowFolder(d, showTitle)).OrderByDescending(d => Directory.GetLastWriteTime(d)))
                 {
-                    foreach (var showFolder in Directory.GetDirectories(tvFolder).Where(d => IsShowFolder(d, showTitle)).OrderByDescending(d => Directory.GetLastWriteTime(d)))
-                    {
-                        string? episodeFile = Directory.GetFiles(showFolder, "*.mkv", SearchOption.AllDirectories)
-                            .Where(f => IsShowSeasonFile(f, showTitle, $"Season {season}"))
-                            .OrderByDescending(f => File.GetLastWriteTime(f)).FirstOrDefault();
-                        string? seasonFolder = episodeFile != null
-                            ? Path.GetDirectoryName(episodeFile)
-                            : Directory.GetDirectories(showFolder).FirstOrDefault(d => IsSeasonFolder(d, season));
-                        if (seasonFolder != null)
-                            return seasonFolder;
-                    }
+                    string? episodeFile = Directory.GetFiles(showFolder, "*.mkv", SearchOption.AllDirectories)
+                        .Where(f => IsShowSeasonFile(f, showTitle, $"Season {season}"))
+                        .OrderByDescending(f => File.GetLastWriteTime(f)).FirstOrDefault();
+                    string? seasonFolder = episodeFile != null
+                        ? Path.GetDirectoryName(episodeFile)
+                        : Directory.GetDirectories(showFolder).FirstOrDefault(d => IsSeasonFolder(d, season));
+                    if (seasonFolder != null)
+                        return seasonFolder;
                 }
-                catch (Exception ex)
-                {
-                    logger?.LogWarning($"Searching {tvFolder} for the FileBot destination failed: {ex.Message}");
-                }
-
-                logger?.LogInfo($"FileBot TV destination not found yet (attempt {attempt}/5)");
-                if (attempt < 5)
-                {
-                    progress?.Report(new RipProgress { StatusMessage = $"Waiting for FileBot TV destination ({attempt}/5)..." });
-                    await Task.Delay(2000);
-                }
-            }
-
-            string fallback = Path.Combine(tvFolder, showTitle, $"Season {season}");
-            logger?.LogWarning($"FileBot TV destination not found, using {fallback}");
-            return fallback;
+                return null;
+            }, Path.Combine(tvFolder, showTitle, $"Season {season}"), progress, logger);
         }
 
         /// <summary>
@@ -338,40 +318,50 @@ namespace AutoRipper
         /// else the newest "Title (Year)" folder or movie file in the movie folder. Five tries, 2 s
         /// apart; then movie folder/Title (Year).
         /// </summary>
-        private static async Task<string> FindFileBotDestinationFolderWithRetry(string movieTitle, string movieYear, string movieFolder,
+        private static Task<string> FindFileBotDestinationFolderWithRetry(string movieTitle, string movieYear, string movieFolder,
             string fileBotOutput, IProgress<RipProgress>? progress, TaskLogger? logger)
         {
-            string? reported = ExtractFileBotDestinationFolder(fileBotOutput);
+            return WaitForFileBotDestinationAsync(ExtractFileBotDestinationFolder(fileBotOutput), movieFolder, "movie", "Waiting for FileBot destination",
+                () => Directory.GetDirectories(movieFolder)
+                    .Where(d => HasExpectedPrefix(d, $"{movieTitle} ({movieYear})"))
+                    .OrderByDescending(d => Directory.GetLastWriteTime(d)).FirstOrDefault()
+                    ?? Directory.GetFiles(movieFolder, "*.mkv", SearchOption.AllDirectories)
+                        .Where(f => IsMovieFile(f, movieTitle) && ContainsMovieYear(f, movieYear))
+                        .OrderByDescending(f => File.GetLastWriteTime(f)).Select(f => Path.GetDirectoryName(f)).FirstOrDefault(),
+                Path.Combine(movieFolder, $"{movieTitle} ({movieYear})"), progress, logger);
+        }
+
+        /// <summary>
+        /// The wait both FileBot destination searches share: the reported folder once it exists,
+        /// else what search finds in root. Five tries, 2 s apart; then fallback.
+        /// </summary>
+        private static async Task<string> WaitForFileBotDestinationAsync(string? reported, string root, string kind, string waitingMessage,
+            Func<string?> search, string fallback, IProgress<RipProgress>? progress, TaskLogger? logger)
+        {
             for (int attempt = 1; attempt <= 5; attempt++)
             {
                 if (!string.IsNullOrEmpty(reported) && Directory.Exists(reported))
                     return reported;
                 try
                 {
-                    string? found = Directory.GetDirectories(movieFolder)
-                        .Where(d => HasExpectedPrefix(d, $"{movieTitle} ({movieYear})"))
-                        .OrderByDescending(d => Directory.GetLastWriteTime(d)).FirstOrDefault()
-                        ?? Directory.GetFiles(movieFolder, "*.mkv", SearchOption.AllDirectories)
-                            .Where(f => IsMovieFile(f, movieTitle) && ContainsMovieYear(f, movieYear))
-                            .OrderByDescending(f => File.GetLastWriteTime(f)).Select(f => Path.GetDirectoryName(f)).FirstOrDefault();
+                    string? found = search();
                     if (found != null)
                         return found;
                 }
                 catch (Exception ex)
                 {
-                    logger?.LogWarning($"Searching {movieFolder} for the FileBot destination failed: {ex.Message}");
+                    logger?.LogWarning($"Searching {root} for the FileBot destination failed: {ex.Message}");
                 }
 
-                logger?.LogInfo($"FileBot movie destination not found yet (attempt {attempt}/5)");
+                logger?.LogInfo($"FileBot {kind} destination not found yet (attempt {attempt}/5)");
                 if (attempt < 5)
                 {
-                    progress?.Report(new RipProgress { StatusMessage = $"Waiting for FileBot destination ({attempt}/5)..." });
+                    progress?.Report(new RipProgress { StatusMessage = $"{waitingMessage} ({attempt}/5)..." });
                     await Task.Delay(2000);
                 }
             }
 
-            string fallback = Path.Combine(movieFolder, $"{movieTitle} ({movieYear})");
-            logger?.LogWarning($"FileBot movie destination not found, using {fallback}");
+            logger?.LogWarning($"FileBot {kind} destination not found, using {fallback}");
             return fallback;
         }
 
