@@ -280,11 +280,10 @@ namespace AutoRipper
             var selectedEpisodeNumbers = selectedEpisodes.Select(t => t.TitleNumber).ToList();
 
             var availableExtras = titleInfoList.Where(t => !selectedEpisodeNumbers.Contains(t.TitleNumber)).ToList();
-            // When every title was chosen as an episode, the extras dialog is skipped and the
-            // order is reported as unmodified.
+            // When every title was chosen as an episode, the extras dialog is skipped.
             if (availableExtras.Count == 0)
             {
-                return (selectedEpisodes, new List<int>(), false);
+                return (selectedEpisodes, new List<int>(), userModifiedOrder);
             }
 
             EpisodeSelectionWindow extrasDialog = new EpisodeSelectionWindow(availableExtras,

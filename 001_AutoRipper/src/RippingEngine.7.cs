@@ -53,6 +53,7 @@ public static partial class RippingEngine
         }
         TaskLogger? logger = null;
         var totalStopwatch = Stopwatch.StartNew();
+        bool taskFailed = false;
         
         try
         {
@@ -2292,6 +2293,7 @@ public static partial class RippingEngine
             logger?.LogError("Task failed", ex);
             totalStopwatch.Stop();
             logger?.LogTaskEnd(false, totalStopwatch.Elapsed);
+            taskFailed = true;
             throw;
         }
         finally
@@ -2302,7 +2304,7 @@ public static partial class RippingEngine
             if (logger != null)
             {
                 totalStopwatch.Stop();
-                logger.LogTaskEnd(true, totalStopwatch.Elapsed);
+                if (!taskFailed) logger.LogTaskEnd(true, totalStopwatch.Elapsed);
                 logger.Dispose();
             }
         }

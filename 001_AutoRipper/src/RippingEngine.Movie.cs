@@ -387,6 +387,8 @@ public static partial class RippingEngine
         // stays null if the logger constructor throws.
         TaskLogger? logger = null;
         Stopwatch taskStopwatch = Stopwatch.StartNew();
+        bool taskFailed = false;
+        Task? backgroundRemux = null;
         
         try
         {
@@ -668,10 +670,10 @@ public static partial class RippingEngine
 
                 progress?.Report(new RipProgress { StatusMessage = "Audio/subtitle remux running in background; disc can be removed." });
 
-                _ = Task.Run(async () =>
+                backgroundRemux = Task.Run(async () =>
                 {
-                    // This runs after the method may already have returned, and it uses the logger
-                    // that the finally block disposes.
+                    // This runs after the method may already have returned; the finally block
+                    // leaves disposing the logger to the end of this job.
                     bool ok = await ApplyTrackSelectionWithMkvMerge(mergePath, titleForMerge, logger, progress, mkvJob);
                     MkvMergeJobTracker.Complete(mkvJob, ok);
                     QueueMovieTranscode(settings, transcode, handBrakePreset, mergePath, 1, progress);
@@ -914,11 +916,11 @@ public static partial class RippingEngine
         }
         catch (Exception ex)
         {
-            // Failure is logged here, but the finally block still logs the task as a success
-            // before disposing the logger.
+            // Failure is logged here, so the finally block logs no second (successful) end.
             logger?.LogError("Task failed", ex);
             taskStopwatch.Stop();
             logger?.LogTaskEnd(success: false, taskStopwatch.Elapsed);
+            taskFailed = true;
             progress?.Report(new RipProgress { StatusMessage = $"[ERROR] {ex.Message}" });
             throw;
         }
@@ -930,8 +932,9 @@ public static partial class RippingEngine
             if (logger != null)
             {
                 taskStopwatch.Stop();
-                logger.LogTaskEnd(success: true, taskStopwatch.Elapsed);
-                logger.Dispose();
+                if (!taskFailed) logger.LogTaskEnd(success: true, taskStopwatch.Elapsed);
+                if (backgroundRemux != null) _ = backgroundRemux.ContinueWith(_ => logger.Dispose());
+                else logger.Dispose();
             }
         }
     }

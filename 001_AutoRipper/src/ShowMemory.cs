@@ -141,6 +141,7 @@ namespace AutoRipper
         private int lastProgressPercent = -1;
         private readonly Dictionary<string, (DateTime LastOccurred, int Count)> errorCounts = new Dictionary<string, (DateTime, int)>();
         private bool disposed;
+        private Task writes = Task.CompletedTask;
 
         // Throttle progress logging to once every 30 seconds or 5% change
         private const int PROGRESS_THROTTLE_SECONDS = 30;
@@ -426,7 +427,7 @@ namespace AutoRipper
             }
 
             // Run async write in background without awaiting
-            _ = Task.Run(async () =>
+            var write = Task.Run(async () =>
             {
                 // The semaphore lets only one append run at a time, so batches reach the file in
                 // the order they were started.
@@ -445,6 +446,10 @@ namespace AutoRipper
                     writeSemaphore.Release();
                 }
             });
+            lock (logQueue)
+            {
+                writes = Task.WhenAll(writes, write);
+            }
         }
 
         #endregion
@@ -465,8 +470,8 @@ namespace AutoRipper
             // Final flush
             FlushQueue();
 
-            // Wait a bit for final write
-            Thread.Sleep(500);
+            // Wait for every queued write, the final one included
+            writes.Wait();
 
             writeSemaphore?.Dispose();
         }

@@ -107,9 +107,10 @@ public class TranscodingProgressManager
         logFilePath = logPath;
         lastLogPosition = 0;
         cancellationTokenSource = new CancellationTokenSource();
+        var token = cancellationTokenSource.Token;
         
         // Start polling log file
-        Task.Run(() => PollLogFileAsync(cancellationTokenSource.Token));
+        Task.Run(() => PollLogFileAsync(token));
         
         UpdateUI("Transcode started (monitoring log)", 0);
     }
@@ -211,7 +212,7 @@ public class TranscodingProgressManager
                                 }
                             }
                             
-                            // Track both OVERALL_PROGRESS and TRANSCODE_PROGRESS
+                            // Track TRANSCODE_PROGRESS and the latest other marker of the batch
                             // Prefer TRANSCODE_PROGRESS as it's more recent and accurate
                             if (type == "TRANSCODE_PROGRESS")
                             {
@@ -220,7 +221,7 @@ public class TranscodingProgressManager
                             }
                             else if (lastTranscodeProgress == null)
                             {
-                                // Only use OVERALL_PROGRESS if no TRANSCODE_PROGRESS found
+                                // Only use another marker if no TRANSCODE_PROGRESS found
                                 lastOverallProgress = type;
                                 lastOverallProgressValue = data;
                             }
@@ -237,7 +238,7 @@ public class TranscodingProgressManager
                     {
                         ParseProgress(lastTranscodeProgress, lastTranscodeProgressValue);
                     }
-                    // Fallback to overall progress if no transcode progress found
+                    // Fallback to the latest other marker if no transcode progress found
                     else if (lastOverallProgress != null && lastOverallProgressValue != null)
                     {
                         ParseProgress(lastOverallProgress, lastOverallProgressValue);
@@ -409,14 +410,16 @@ public class TranscodingProgressManager
         cancellationTokenSource = null;
         
         isMonitoringLogFile = false;
+        currentLogFilePath = "";
         
-        // Kill is attempted only on a process that has not exited; an exception if it exits in
-        // between is ignored.
-        if (transcoderProcess != null && !transcoderProcess.HasExited)
+        // Kill is attempted only on a process that has not exited; an exception if it exits (or is
+        // disposed by the exit handler) in between is ignored.
+        var process = transcoderProcess;
+        if (process != null)
         {
             try
             {
-                transcoderProcess.Kill();
+                if (!process.HasExited) process.Kill();
             }
             catch
             {

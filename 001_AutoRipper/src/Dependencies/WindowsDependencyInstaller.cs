@@ -71,7 +71,8 @@ public sealed class WindowsDependencyInstaller : IDependencyInstaller
         await DownloadFileAsync(url, exePath, progress);
 
         progress.Report(new InstallProgress { Message = "Requesting administrator permission to install MakeMKV..." });
-        await ElevationHelper.RunElevatedWindowsAsync(exePath, "/S");
+        var run = await ElevationHelper.RunElevatedWindowsAsync(exePath, "/S");
+        if (!run.Success) return Fail(progress, "MakeMKV installer could not be launched (UAC declined or elevation failed).");
 
         progress.Report(new InstallProgress { Message = "MakeMKV installer finished.", PercentComplete = 100 });
         return new InstallActionResult
@@ -96,7 +97,8 @@ public sealed class WindowsDependencyInstaller : IDependencyInstaller
         await DownloadFileAsync(url, exePath, progress);
 
         progress.Report(new InstallProgress { Message = "Requesting administrator permission to install MKVToolNix..." });
-        await ElevationHelper.RunElevatedWindowsAsync(exePath, "/S");
+        var run = await ElevationHelper.RunElevatedWindowsAsync(exePath, "/S");
+        if (!run.Success) return Fail(progress, "MKVToolNix installer could not be launched (UAC declined or elevation failed).");
 
         progress.Report(new InstallProgress { Message = "MKVToolNix installer finished.", PercentComplete = 100 });
         return new InstallActionResult { Success = true };
@@ -117,7 +119,8 @@ public sealed class WindowsDependencyInstaller : IDependencyInstaller
         await DownloadFileAsync(url, msiPath, progress);
 
         progress.Report(new InstallProgress { Message = "Requesting administrator permission to install FileBot..." });
-        await ElevationHelper.RunElevatedWindowsAsync("msiexec.exe", $"/i \"{msiPath}\" /qn /norestart");
+        var run = await ElevationHelper.RunElevatedWindowsAsync("msiexec.exe", $"/i \"{msiPath}\" /qn /norestart");
+        if (!run.Success) return Fail(progress, "FileBot installer could not be launched (UAC declined or elevation failed).");
 
         progress.Report(new InstallProgress { Message = "FileBot installer finished.", PercentComplete = 100 });
         return new InstallActionResult

@@ -400,11 +400,11 @@ public partial class MainWindow : Window
             var wordsToRemove = new[] { "DVD", "BD", "BLURAY", "BLU-RAY", "4K", "UHD", "DISC", "DISK", "FEATURE" };
             foreach (var word in wordsToRemove)
             {
-                cleanLabel = Regex.Replace(cleanLabel, $@"\b{word}\b", "", RegexOptions.IgnoreCase);
+                cleanLabel = Regex.Replace(cleanLabel, $@"(?<![^\W_]){word}(?![^\W_])", "", RegexOptions.IgnoreCase);
             }
 
             // Remove region descriptors
-            cleanLabel = Regex.Replace(cleanLabel, @"\b(NTSC|PAL|R\d|US|UK|NA|USA)\b", "", RegexOptions.IgnoreCase);
+            cleanLabel = Regex.Replace(cleanLabel, @"(?<![^\W_])(NTSC|PAL|R\d|US|UK|NA|USA)(?![^\W_])", "", RegexOptions.IgnoreCase);
 
             // Remove year at end
             cleanLabel = Regex.Replace(cleanLabel, @"\s*\d{4}\s*$", "");
@@ -424,9 +424,9 @@ public partial class MainWindow : Window
             var cleanLabelUnderscores = discLabel;
             foreach (var word in wordsToRemove)
             {
-                cleanLabelUnderscores = Regex.Replace(cleanLabelUnderscores, $@"\b{word}\b", "", RegexOptions.IgnoreCase);
+                cleanLabelUnderscores = Regex.Replace(cleanLabelUnderscores, $@"(?<![^\W_]){word}(?![^\W_])", "", RegexOptions.IgnoreCase);
             }
-            cleanLabelUnderscores = Regex.Replace(cleanLabelUnderscores, @"\b(NTSC|PAL|R\d|US|UK|NA|USA)\b", "", RegexOptions.IgnoreCase);
+            cleanLabelUnderscores = Regex.Replace(cleanLabelUnderscores, @"(?<![^\W_])(NTSC|PAL|R\d|US|UK|NA|USA)(?![^\W_])", "", RegexOptions.IgnoreCase);
             cleanLabelUnderscores = Regex.Replace(cleanLabelUnderscores, @"\s*\d{4}\s*$", "");
             cleanLabelUnderscores = cleanLabelUnderscores.Replace('_', '-').Replace('.', ' ');
             cleanLabelUnderscores = Regex.Replace(cleanLabelUnderscores, @"\s+", " ").Trim();

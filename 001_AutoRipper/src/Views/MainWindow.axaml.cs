@@ -331,7 +331,7 @@ public partial class MainWindow : Window
                         bool isActuallyRunning = false;
                         try
                         {
-                            var proc = Process.GetProcessById(pid);
+                            using var proc = Process.GetProcessById(pid);
                             if (!proc.HasExited)
                             {
                                 isActuallyRunning = true;
