@@ -777,7 +777,8 @@ public static partial class RippingEngine
                 }, cancellationToken);
                 
                 // Unlike the main movie, extras have no retry, no duration check and no check of
-                // the result.
+                // the result; only a file that this rip added is taken as the extra.
+                var filesBeforeExtra = Directory.GetFiles(extrasPath, "*.mkv");
                 await RunProcessAsync(settings.MakeMKVPath, $"mkv {discArg} {extraTitle} \"{extrasPath}\"", cancellationToken);
                 
                 extraMonitoringActive = false;
@@ -788,7 +789,7 @@ public static partial class RippingEngine
                 
                 // Find the ripped extra file (most recently modified MKV file) - exclude transcode temps
                 string? extraMakemkvOutput = Directory.GetFiles(extrasPath, "*.mkv")
-                    .Where(f => !f.Contains("transcoded_temp", StringComparison.OrdinalIgnoreCase))
+                    .Where(f => !f.Contains("transcoded_temp", StringComparison.OrdinalIgnoreCase) && !filesBeforeExtra.Contains(f))
                     .OrderByDescending(f => new FileInfo(f).LastWriteTime)
                     .FirstOrDefault();
                 
@@ -812,7 +813,7 @@ public static partial class RippingEngine
                     { 
                         StatusMessage = $"Movie extra {extraIndex} ripped successfully",
                         IsRippingProgress = true,
-                        RippingPercent = (int)((movieBytes + extrasBytes) * 100L / totalBytesToRip)
+                        RippingPercent = (int)((movieBytes + completedExtrasBytes) * 100L / totalBytesToRip)
                     });
                     
                     // TRANSCODE EXTRA - add to pending extras file for later processing

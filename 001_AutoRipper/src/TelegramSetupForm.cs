@@ -226,10 +226,12 @@ namespace AutoRipper
             Application.DoEvents();
 
             // Temporarily save the settings for testing
+            var stored = AppSettings.Load();
             _telegramService.SaveSettings(txtBotToken.Text, txtChatId.Text, true);
             
             // The test always runs with notifications enabled, whatever the checkbox says.
             var (success, message) = await _telegramService.TestConnection();
+            _telegramService.SaveSettings(stored.TelegramBotToken, stored.TelegramChatId, stored.TelegramEnabled);
 
             if (success)
             {

@@ -4,7 +4,7 @@ using System.Threading;
 
 /// <summary>
 /// Cross-platform file replacement helper.
-/// Replaces files via temp file, backup and Delete+Move, restoring the backup on failure.
+/// Replaces files via temp file, backup and an overwriting move, restoring the backup on failure.
 /// </summary>
 public static class CrossPlatformFileHelper
 {
@@ -58,19 +58,15 @@ public static class CrossPlatformFileHelper
                 }
             }
 
-            // Strategy: delete destination first, then move source
+            // Strategy: move source over the destination in one step
 
             if (File.Exists(destFile))
             {
-                // Try deleting the destination file first
                 try
                 {
-                    // Between this Delete and the Move, the destination does not exist; a reader
-                    // in that window sees no file and falls back to the temp-file recovery in
-                    // SafeReadAllLines.
-                    File.Delete(destFile);
-                    // Now move source to destination
-                    File.Move(sourceFile, destFile);
+                    // The overwriting move replaces the destination in one rename, so a reader
+                    // never finds it missing and never takes the temp file for an orphan.
+                    File.Move(sourceFile, destFile, true);
                     Console.WriteLine($"[DEBUG] Successfully used Delete+Move");
                     return true;
                 }

@@ -6,7 +6,7 @@ using System;
 public static class MemoryManager
 {
     /// <summary>
-    /// This holds the sum of all pressure added since the last removal, in bytes.
+    /// This holds the sum of the pressure added and not yet removed, in bytes.
     /// </summary>
     private static long currentMemoryPressure = 0;
 
@@ -33,9 +33,10 @@ public static class MemoryManager
     {
         if (currentMemoryPressure > 0)
         {
-            // One call removes the entire accumulated total, not the share of a single job.
-            GC.RemoveMemoryPressure(currentMemoryPressure);
-            currentMemoryPressure = 0;
+            // One call removes the share of a single job; the jobs still running keep theirs.
+            long pressure = 4000000000L; // 4GB
+            GC.RemoveMemoryPressure(pressure);
+            currentMemoryPressure -= pressure;
         }
     }
 }

@@ -458,6 +458,7 @@ class Program
                 // For example, "Show S01E01.mkv" becomes "Show
                 // S01E01.transcoded_temp_1a2b3c4d.mkv".
                 string tempOutputFile = Path.Combine(inputDir, $"{Path.GetFileNameWithoutExtension(inputFile)}.transcoded_temp_{Guid.NewGuid().ToString("N").Substring(0, 8)}.mkv");
+                bool pressureAdded = false;
 
                 try
                 {
@@ -469,9 +470,10 @@ class Program
                     }
 
                     // This is paired with the Remove right after HandBrake returns. The catch
-                    // block below also calls Remove, so a throw during encoding does not leave the
-                    // pressure added.
+                    // block below also calls Remove while it is still added, so a throw during
+                    // encoding does not leave the pressure added.
                     MemoryManager.AddTranscodingPressure();
+                    pressureAdded = true;
                     DateTime hbStartTime = DateTime.Now;
 
                     string? presetsFile = GetHandBrakePresetsFile();
@@ -515,6 +517,7 @@ class Program
 
                     AppendLog(logFile, $"[{DateTime.Now}] Transcoding took: {hbDuration.TotalMinutes:F1} minutes");
                     MemoryManager.RemoveTranscodingPressure();
+                    pressureAdded = false;
 
                     if (exitCode != 0)
                     {
@@ -680,7 +683,7 @@ class Program
                 }
                 catch (Exception ex)
                 {
-                    MemoryManager.RemoveTranscodingPressure();
+                    if (pressureAdded) MemoryManager.RemoveTranscodingPressure();
                     AppendLog(logFile, $"[{DateTime.Now}] ❌ Exception transcoding {fileName}: {ex.Message}");
                     AppendLog(logFile, $"[{DateTime.Now}]  Stack trace: {ex.StackTrace}");
                     failedFiles.Add(inputFile);
@@ -1256,7 +1259,7 @@ class Program
             RedirectStandardError = true,
             UseShellExecute = false,
             CreateNoWindow = true,
-            WorkingDirectory = Path.GetDirectoryName(exe) ?? Directory.GetCurrentDirectory()
+            WorkingDirectory = Directory.GetCurrentDirectory() // relative paths resolve as they do for this program
         };
         // PATH must be adjusted before Start, because the child's environment is fixed when the
         // process starts.
@@ -1451,7 +1454,7 @@ class Program
             RedirectStandardError = true,
             UseShellExecute = false,
             CreateNoWindow = true,
-            WorkingDirectory = Path.GetDirectoryName(exe) ?? Directory.GetCurrentDirectory()
+            WorkingDirectory = Directory.GetCurrentDirectory() // relative paths resolve as they do for this program
         };
         AugmentMacPath(psi);
 
@@ -3169,9 +3172,10 @@ class Program
                         // Lines are compared by a key with the leading slashes stripped, trimmed,
                         // and compared case-insensitively. So "//TV|a|b" written by this process
                         // and "TV|a|b" still in the file count as the same entry, and only the
-                        // caller's version is kept. This worker's own "//PROCESSING:<pid>//"
-                        // claim is stripped too, so its claimed line is not kept beside the "//" one.
-                        string currentKey = currentLine.Replace($"//PROCESSING:{Process.GetCurrentProcess().Id}//", "").TrimStart('/').Trim();
+                        // caller's version is kept, unless the caller's is still pending and the
+                        // file's has been claimed or closed since. A "//PROCESSING:<pid>//" claim
+                        // is stripped too, so a claimed line is not kept beside the "//" one.
+                        string currentKey = Regex.Replace(currentLine, @"^//PROCESSING:\d+//", "").TrimStart('/').Trim();
                         
                         // Check if this line is already in our save list
                         bool alreadyInOurList = false;
@@ -3181,6 +3185,8 @@ class Program
                             if (currentKey.Equals(ourKey, StringComparison.OrdinalIgnoreCase))
                             {
                                 alreadyInOurList = true;
+                                if (!ourLine.StartsWith("//") && currentLine.StartsWith("//"))
+                                    mergedLines[mergedLines.IndexOf(ourLine)] = currentLine;
                                 break;
                             }
                         }

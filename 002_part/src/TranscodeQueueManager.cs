@@ -197,9 +197,10 @@ public static partial class TranscodeQueueManager
         {
             // Previous holder crashed without releasing mutex - we now own it
             Console.WriteLine("[WARNING] Recovered from abandoned mutex in AddToQueue");
-            // A WaitOne that throws this still grants ownership, so the mutex must be released
-            // here. The entry is not written on this path.
+            // A WaitOne that throws this still grants ownership, so the mutex is released here and
+            // the entry is added again under a normal lock.
             try { mutex.ReleaseMutex(); } catch { }
+            AddToQueue(mode, preset, inputFile, outputFolder, handBrakePath, fileBotPath, tvPattern, moviePattern, extrasParentFolder);
         }
         catch (Exception ex)
         {

@@ -123,6 +123,7 @@ namespace AutoRipper.Services
                     {
                         Console.WriteLine($"[MPV Preview] Failed to kill process: {ex.Message}");
                     }
+                    process.Dispose();
                 }
                 
                 _activeProcesses.Clear();
@@ -311,8 +312,11 @@ namespace AutoRipper.Services
                 {
                     // A process whose state cannot be queried is treated as exited and dropped
                     // from the list.
-                    try { return p.HasExited; }
-                    catch { return true; }
+                    bool exited;
+                    try { exited = p.HasExited; }
+                    catch { exited = true; }
+                    if (exited) p.Dispose();
+                    return exited;
                 });
             }
         }

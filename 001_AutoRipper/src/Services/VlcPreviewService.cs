@@ -128,6 +128,7 @@ public class VlcPreviewService : IVlcPreviewService
                 {
                     Console.WriteLine($"[VLC Preview] Failed to kill process: {ex.Message}");
                 }
+                process.Dispose();
             }
             _activeProcesses.Clear();
         }
@@ -317,8 +318,11 @@ public class VlcPreviewService : IVlcPreviewService
             // though it had exited.
             _activeProcesses.RemoveAll(p =>
             {
-                try { return p.HasExited; }
-                catch { return true; }
+                bool exited;
+                try { exited = p.HasExited; }
+                catch { exited = true; }
+                if (exited) p.Dispose();
+                return exited;
             });
         }
     }

@@ -103,7 +103,7 @@ public partial class WindowsPlatformService : IPlatformService
             psi.Environment["AUTORIPPER_NOTIFY_TITLE"] = title;
             psi.Environment["AUTORIPPER_NOTIFY_MESSAGE"] = message;
 
-            var process = Process.Start(psi);
+            using var process = Process.Start(psi);
             if (process != null)
             {
                 // The script sleeps 5 seconds to keep the balloon visible; waiting up to 6 seconds

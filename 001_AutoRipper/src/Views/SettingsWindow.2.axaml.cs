@@ -99,8 +99,8 @@ public partial class SettingsWindow : Window
                 : enabled
                     ? $"Configured (enabled)"
                     : "Configured (disabled)";
-            // The text is green for every outcome, including "Not configured".
-            statusText.Foreground = Avalonia.Media.Brushes.Green;
+            // The text is green once configured and red while not configured.
+            statusText.Foreground = statusText.Text == "Not configured" ? Avalonia.Media.Brushes.Red : Avalonia.Media.Brushes.Green;
         }
     }
 
@@ -172,10 +172,6 @@ public partial class SettingsWindow : Window
         var txtTempFolder = this.FindControl<TextBox>("txtTempFolder");
         var chkSkipFileBot = this.FindControl<CheckBox>("chkSkipFileBot");
         var numMaxTranscodes = this.FindControl<NumericUpDown>("numMaxTranscodes");
-
-        // Save Temp folder path
-        _settings.TempFolder = txtTempFolder.Text;
-
 
         if (string.IsNullOrWhiteSpace(txtMakeMKVPath.Text))
         {
@@ -253,6 +249,9 @@ public partial class SettingsWindow : Window
             await ShowMessageBox("Validation Error", "Max Concurrent Transcodes must be at least 1.");
             return;
         }
+
+        // Save Temp folder path
+        _settings.TempFolder = txtTempFolder.Text;
 
         // Save settings
         _settings.MakeMKVPath = txtMakeMKVPath.Text;
@@ -448,11 +447,10 @@ public partial class SettingsWindow : Window
             }
             else
             {
-                // When the dependency is not found, the box is cleared even if the user typed a
-                // path. Because of this, a later Save sees the field as empty and asks for it
-                // again.
+                // When the dependency is not found, the box is cleared unless it names a file
+                // that exists, so a path the user typed is kept.
                 var txt = this.FindControl<TextBox>(row.PathTextBoxName);
-                if (txt != null) txt.Text = "";
+                if (txt != null && !File.Exists(txt.Text)) txt.Text = "";
             }
         }
         catch

@@ -16,6 +16,10 @@ public partial class SettingsWindow : Window
         var btn = this.FindControl<Button>(row.ButtonName);
         if (btn is null) return;
 
+        // Disabling the button stops a second click from starting another run while this one is
+        // awaiting.
+        btn.IsEnabled = false;
+
         // A fresh check runs when there is no cached result, or when it is Unknown or UpToDate;
         // any other cached status is passed to the progress window as it is.
         if (!_depResults.TryGetValue(row.Descriptor.Key, out var cached)
@@ -29,12 +33,9 @@ public partial class SettingsWindow : Window
         }
 
         // An up-to-date tool needs no install or update, so the click ends here and the button
-        // stays as it was.
-        if (cached.Status == DependencyStatus.UpToDate) return;
+        // is enabled again.
+        if (cached.Status == DependencyStatus.UpToDate) { btn.IsEnabled = true; return; }
 
-        // Disabling the button stops a second click from starting another run while this one is
-        // awaiting.
-        btn.IsEnabled = false;
         try
         {
             var final = await DependencyProgressWindow.RunAsync(

@@ -590,7 +590,7 @@ public partial class SettingsWindow : Window
             (TextBlock.ForegroundProperty, WhiteBrush));
         // Broad fallback that keeps hovered presenter text white for any templated control not
         // covered above.
-        AddStyle(Of(typeof(Control)).Class(":pointerover").Template().OfType(typeof(ContentPresenter)),
+        AddStyle(Selectors.Is(null, typeof(Control)).Class(":pointerover").Template().OfType(typeof(ContentPresenter)),
             (TextBlock.ForegroundProperty, WhiteBrush));
     }
 

@@ -166,9 +166,9 @@ namespace AutoRipper.Views
                 // When the dialog was built without a service, the test runs on a new one, so its
                 // saved values go nowhere the caller holds.
                 var service = _telegramService ?? new TelegramNotificationService();
-                // Saves with notifications forced on for the test, whatever the checkbox says; if
-                // the injected service is used, this overwrites its settings before the user
-                // presses Save.
+                // Saves with notifications forced on for the test, whatever the checkbox says; the
+                // stored settings come back after the test, so only Save keeps the new ones.
+                var stored = AppSettings.Load();
                 service.SaveSettings(_botTokenTextBox.Text, _chatIdTextBox.Text, true);
 
                 // Run on background thread to avoid blocking UI
@@ -176,6 +176,7 @@ namespace AutoRipper.Views
                 {
                     return await service.TestConnection();
                 });
+                service.SaveSettings(stored.TelegramBotToken, stored.TelegramChatId, stored.TelegramEnabled);
 
                 var (success, message) = result;
 
