@@ -508,9 +508,10 @@ public static partial class RippingEngine
         string fileName = Path.GetFileName(filePath);
         string directory = Path.GetDirectoryName(filePath) ?? "";
         // The title may appear in either the file name or the folder path, but the season folder
-        // must appear in the folder path.
+        // must appear in the folder path, not followed by another digit ("Season 1" is not
+        // "Season 10").
         return (fileName.Contains(showTitle, StringComparison.OrdinalIgnoreCase) || directory.Contains(showTitle, StringComparison.OrdinalIgnoreCase))
-            && directory.Contains(seasonFolder, StringComparison.OrdinalIgnoreCase);
+            && System.Text.RegularExpressions.Regex.IsMatch(directory, System.Text.RegularExpressions.Regex.Escape(seasonFolder) + @"(?!\d)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
     }
 
     private static bool IsShowFolder(string directoryPath, string showTitle)
@@ -521,9 +522,9 @@ public static partial class RippingEngine
     private static bool IsSeasonFolder(string directoryPath, int season)
     {
         string folderName = Path.GetFileName(directoryPath);
-        // Any folder name containing "Season" matches, whatever its number. The padded form
-        // matches "S03" for season 3 and also names such as "S030".
-        return folderName.Contains("Season", StringComparison.OrdinalIgnoreCase)
+        // "Season" must be followed by this season's number ("Season 3", "Season 03", not
+        // "Season 13"). The padded form matches "S03" for season 3 and also names such as "S030".
+        return System.Text.RegularExpressions.Regex.IsMatch(folderName, $@"Season\s*0*{season}(?!\d)", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
             || folderName.Contains("S" + season.ToString("D2"), StringComparison.OrdinalIgnoreCase);
     }
 

@@ -26,6 +26,10 @@ public class MainWindowTests
         string Text(string name) => window.FindControl<TextBox>(name)!.Text ?? "";
         Assert.Equal(("Fake Show", "1", "1"), (Text("txtTVTitle"), Text("txtSeason"), Text("txtDiscNumber")));
 
+        // Media and region words between underscores are left out of the OMDb search.
+        var lookup = typeof(MainWindow).GetMethod("LookupMovieInfo", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, [typeof(string)])!;
+        Assert.Equal(("Fake Movie", "2010"), await (Task<(string, string)>)lookup.Invoke(window, ["FAKE_MOVIE_BLURAY_US_2010"])!);
+
         window.Close();
         await closed.Task.WaitAsync(TimeSpan.FromSeconds(20));
         Assert.True(File.Exists(Path.Combine(TestEnv.Root, "data", "AutoRipper", "show_memory.json")));
@@ -59,5 +63,25 @@ public class SettingsWindowTests
         (await Ui.Until(() => window.OwnedWindows.FirstOrDefault(w => w.Title == "Settings Saved"), "the saved notice")).Close();
         Assert.Equal("{n} {\"{tmdb-$tmdbid}\"}/Season {s}/{n} - {s00e00} - {t}", AppSettings.Load().FileBotTVPattern);
         await Ui.Until(() => !window.IsVisible, "the window to close");
+    });
+}
+
+public class TranscodeProgressTests
+{
+    [Fact]
+    public Task AfterStopTheProgressOfANewLogIsFollowed() => Ui.Run(async () =>
+    {
+        var (bar, label) = (new ProgressBar(), new TextBlock());
+        var progress = new TranscodingProgressManager(bar, label);
+        string dir = Directory.CreateTempSubdirectory("progress-").FullName, first = Path.Combine(dir, "transcode_1.log"), second = Path.Combine(dir, "transcode_2.log");
+        File.WriteAllLines(first, ["========== TRANSCODING START ==========", "##PROGRESS##TRANSCODE_PROGRESS##10.0|30|00:01:00|Encoding##"]);
+        progress.StartMonitoringLogFile(first);
+        await Ui.Until(() => bar.Value == 10, "the first log's progress");
+        progress.Stop();
+        File.WriteAllLines(second, ["========== TRANSCODING START ==========", "##PROGRESS##TRANSCODE_PROGRESS##42.0|30|00:01:00|Encoding##"]);
+        progress.StartMonitoringLogFile(second);
+        await Ui.Until(() => bar.Value == 42, "the second log's progress");
+        progress.Stop();
+        Directory.Delete(dir, true);
     });
 }

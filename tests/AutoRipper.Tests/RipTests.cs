@@ -81,3 +81,19 @@ public class MultiMovieRipTests
         finally { TestEnv.CloseTray("/dev/sr2"); }
     }
 }
+
+// Runs after the rips, while every stand-in disc is in its drive.
+[Collection(nameof(Serial))]
+public class TitleRipCancelTests
+{
+    [Fact]
+    public async Task CancellingATitleRipEndsItAtOnce()
+    {
+        var rip = typeof(RippingEngine).GetMethod("RipTitleWithProgress", BindingFlags.NonPublic | BindingFlags.Static)!;
+        string dir = Directory.CreateTempSubdirectory("title-rip-").FullName;
+        using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(3));
+        var started = DateTime.Now;
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => (Task<bool>)rip.Invoke(null, ["makemkvcon", "disc:1", 0, dir, true, null, cancel.Token])!);
+        Assert.True(DateTime.Now - started < TimeSpan.FromSeconds(20), "the rip ran on after the cancel");
+    }
+}

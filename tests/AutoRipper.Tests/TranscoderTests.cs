@@ -97,8 +97,8 @@ public class TranscoderQueueTests(TranscoderRig rig) : IClassFixture<TranscoderR
 {
     string QueueFile => Path.Combine(rig.Dir, "queue", "Transcoder", "AutoRipper_TranscodeQueue.txt");
 
-    // The transcoder replaces the queue by delete + move, so a read can fall in between.
-    string[] Queue() { try { return File.ReadAllLines(QueueFile); } catch (IOException) { return []; } }
+    // The transcoder replaces the queue in one move, so a read never finds it missing.
+    string[] Queue() => File.ReadAllLines(QueueFile);
 
     string[] WriteQueue(params string[] lines)
     {
