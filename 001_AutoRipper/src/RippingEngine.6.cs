@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -511,7 +512,7 @@ public static partial class RippingEngine
         // must appear in the folder path, not followed by another digit ("Season 1" is not
         // "Season 10").
         return (fileName.Contains(showTitle, StringComparison.OrdinalIgnoreCase) || directory.Contains(showTitle, StringComparison.OrdinalIgnoreCase))
-            && System.Text.RegularExpressions.Regex.IsMatch(directory, System.Text.RegularExpressions.Regex.Escape(seasonFolder) + @"(?!\d)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            && Regex.IsMatch(directory, Regex.Escape(seasonFolder) + @"(?!\d)", RegexOptions.IgnoreCase);
     }
 
     private static bool IsShowFolder(string directoryPath, string showTitle)
@@ -524,7 +525,7 @@ public static partial class RippingEngine
         string folderName = Path.GetFileName(directoryPath);
         // "Season" must be followed by this season's number ("Season 3", "Season 03", not
         // "Season 13"). The padded form matches "S03" for season 3 and also names such as "S030".
-        return System.Text.RegularExpressions.Regex.IsMatch(folderName, $@"Season\s*0*{season}(?!\d)", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
+        return Regex.IsMatch(folderName, $@"Season\s*0*{season}(?!\d)", RegexOptions.IgnoreCase)
             || folderName.Contains("S" + season.ToString("D2"), StringComparison.OrdinalIgnoreCase);
     }
 

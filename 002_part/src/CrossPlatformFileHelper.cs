@@ -67,12 +67,12 @@ public static class CrossPlatformFileHelper
                     // The overwriting move replaces the destination in one rename, so a reader
                     // never finds it missing and never takes the temp file for an orphan.
                     File.Move(sourceFile, destFile, true);
-                    Console.WriteLine($"[DEBUG] Successfully used Delete+Move");
+                    Console.WriteLine($"[DEBUG] Successfully replaced destination by move");
                     return true;
                 }
                 catch (Exception deleteEx)
                 {
-                    Console.WriteLine($"[ERROR] Delete+Move failed: {deleteEx.Message}");
+                    Console.WriteLine($"[ERROR] Replacing move failed: {deleteEx.Message}");
                     // Restore from backup if available
                     var backupFile = destFile + ".bak";
                     // This restores whatever "<dest>.bak" holds. The source file is not moved on

@@ -11,16 +11,19 @@ public static class MemoryManager
     private static long currentMemoryPressure = 0;
 
     /// <summary>
+    /// The pressure one transcoding process adds: 4GB.
+    /// </summary>
+    private const long TranscodingPressure = 4000000000L;
+
+    /// <summary>
     /// Add memory pressure when transcoding starts
     /// </summary>
     public static void AddTranscodingPressure()
     {
         // Add 4GB pressure for each transcoding process
-        long pressure = 4000000000L; // 4GB
-
-        GC.AddMemoryPressure(pressure);
+        GC.AddMemoryPressure(TranscodingPressure);
         // Each call adds another 4,000,000,000 bytes, so two running jobs report 8,000,000,000.
-        currentMemoryPressure += pressure;
+        currentMemoryPressure += TranscodingPressure;
 
         // Force a small GC to make room
         GC.Collect(0, GCCollectionMode.Optimized);
@@ -34,9 +37,8 @@ public static class MemoryManager
         if (currentMemoryPressure > 0)
         {
             // One call removes the share of a single job; the jobs still running keep theirs.
-            long pressure = 4000000000L; // 4GB
-            GC.RemoveMemoryPressure(pressure);
-            currentMemoryPressure -= pressure;
+            GC.RemoveMemoryPressure(TranscodingPressure);
+            currentMemoryPressure -= TranscodingPressure;
         }
     }
 }
