@@ -386,11 +386,11 @@ public static partial class RippingEngine
             {
                 // Attribute 26 holds the segment map. It is kept only for titles inside the
                 // duration window and shown in the dialog.
-                var segkMatch = Regex.Match(line, "^TINFO:(\\d+),26,0,\"([^\"]+)\"");
-                if (segkMatch.Success && filtered.ContainsKey(int.Parse(segkMatch.Groups[1].Value)))
+                var segmentMatch = Regex.Match(line, "^TINFO:(\\d+),26,0,\"([^\"]+)\"");
+                if (segmentMatch.Success && filtered.ContainsKey(int.Parse(segmentMatch.Groups[1].Value)))
                 {
-                    int titleNum = int.Parse(segkMatch.Groups[1].Value);
-                    segmentNumbers[titleNum] = segkMatch.Groups[2].Value;
+                    int titleNum = int.Parse(segmentMatch.Groups[1].Value);
+                    segmentNumbers[titleNum] = segmentMatch.Groups[2].Value;
                 }
             }
 
@@ -572,7 +572,7 @@ public static partial class RippingEngine
             int doubleChapter = dominantChapterCount * 2;
             var doubleChapterCount = 0;
             var doubleChapterTitles = new List<int>();
-            var validTitlesWithMinMax = new List<int>();
+            var detectedTwoPartTitles = new List<int>();
             
             if (chapterGroups.ContainsKey(doubleChapter))
             {
@@ -634,9 +634,9 @@ public static partial class RippingEngine
                                 // The entry's EpisodeNumber is used as the sort order for the
                                 // matched titles.
                                 playlistMatches.Add((entry.EpisodeNumber, matchingTitle.Key, entry.MplsFilename, entry.Title));
-                                double discLencMin = allTitles.ContainsKey(matchingTitle.Key) ? allTitles[matchingTitle.Key] : 0;
-                                double tdbLencMin = entry.Duration.TotalMinutes;
-                                double diff = Math.Abs(discLencMin - tdbLencMin);
+                                double discMinutes = allTitles.ContainsKey(matchingTitle.Key) ? allTitles[matchingTitle.Key] : 0;
+                                double discDbMinutes = entry.Duration.TotalMinutes;
+                                double diff = Math.Abs(discMinutes - discDbMinutes);
                                 logger.LogInfo($"TheDiscDB match: {entry.MplsFilename} (E{entry.EpisodeNumber:D2} '{entry.Title}') → Title {matchingTitle.Key}, diff: {diff:F1} min");
                             }
                             else
@@ -736,7 +736,7 @@ public static partial class RippingEngine
                 
                 // DVDCompare matching wins only if every DVDCompare episode found a title. Its
                 // matched title numbers are also marked as 2-part candidates.
-                var (directMatches, directMatchTitleNumbers, directMatchExcludedTitleNumbers, directMatchResult) = MatchEpisodesByDVDCompareRuntime(
+                var (directMatches, directMatchTwoPartTitles, directMatchExcludedTitleNumbers, directMatchResult) = MatchEpisodesByDVDCompareRuntime(
                     allTitles, filtered, dvdCompareEpisodes, logger);
                 
                 if (directMatches.Count == dvdCompareEpisodes.Count)
@@ -744,11 +744,11 @@ public static partial class RippingEngine
                     initialTitles = directMatches;
                     matchFound = true;
                     matchReason = $"Priority 0: {directMatchResult}";
-                    foreach (int titleNum in directMatchTitleNumbers)
+                    foreach (int titleNum in directMatchTwoPartTitles)
                     {
-                        if (!validTitlesWithMinMax.Contains(titleNum))
+                        if (!detectedTwoPartTitles.Contains(titleNum))
                         {
-                            validTitlesWithMinMax.Add(titleNum);
+                            detectedTwoPartTitles.Add(titleNum);
                         }
                     }
 
@@ -840,7 +840,7 @@ public static partial class RippingEngine
                     double twoPartMax = 2.3;  // 138 minutes for 60 min median (allows some variance)
                     
                     // This replaces any 2-part candidates collected by DVDCompare matching above.
-                    validTitlesWithMinMax = new List<int>();
+                    detectedTwoPartTitles = new List<int>();
                     foreach (var titleNum in episodeChapterGroup.Value)
                     {
                         if (allTitles.ContainsKey(titleNum))
@@ -852,16 +852,16 @@ public static partial class RippingEngine
                             // from 74.8 to 101.2 minutes.
                             if (ratio >= twoPartMin && ratio <= twoPartMax)
                             {
-                                validTitlesWithMinMax.Add(titleNum);
+                                detectedTwoPartTitles.Add(titleNum);
                                 logger.LogInfo($"  Title {titleNum}: {duration:F1}min ({ratio:F2}x median) - POTENTIAL 2-PART");
                             }
                         }
                     }
                     
                     // If we have exactly 1 superlong title, likely a 2-part episode detected by duration
-                    if (validTitlesWithMinMax.Count == 1)
+                    if (detectedTwoPartTitles.Count == 1)
                     {
-                        int superlongTitle = validTitlesWithMinMax[0];
+                        int superlongTitle = detectedTwoPartTitles[0];
                         int regularEpisodes = dominantCount - 1;
                         
                         // Exactly one long title is accepted only if it closes the gap. With 5
@@ -882,19 +882,19 @@ public static partial class RippingEngine
                             logger.LogWarning($"Duration-based detection: {regularEpisodes} regular + 1 two-parter = {regularEpisodes + 2} ≠ {episodeCount}");
                         }
                     }
-                    else if (validTitlesWithMinMax.Count > 1)
+                    else if (detectedTwoPartTitles.Count > 1)
                     {
-                        logger.LogWarning($"Found {validTitlesWithMinMax.Count} duration outliers - manual selection recommended:");
-                        foreach (var st in validTitlesWithMinMax)
+                        logger.LogWarning($"Found {detectedTwoPartTitles.Count} duration outliers - manual selection recommended:");
+                        foreach (var st in detectedTwoPartTitles)
                         {
                             logger.LogWarning($"  Title {st}: {allTitles[st]:F1}min ({allTitles[st]/medianDuration:F2}x median)");
                         }
                         
                         // Report to UI for manual review
-                        string twoPartTitles = string.Join(", ", validTitlesWithMinMax.Select(t => t.ToString("D3")));
+                        string twoPartTitles = string.Join(", ", detectedTwoPartTitles.Select(t => t.ToString("D3")));
                         progress?.Report(new RipProgress 
                         { 
-                            StatusMessage = $"⚠ Warning: {validTitlesWithMinMax.Count} possible 2-part episodes: [{twoPartTitles}]"
+                            StatusMessage = $"⚠ Warning: {detectedTwoPartTitles.Count} possible 2-part episodes: [{twoPartTitles}]"
                         });
                     }
                 }
@@ -1128,10 +1128,10 @@ public static partial class RippingEngine
                                 matchFound = true;
                                 matchReason = $"Priority 5A: DVDCompare supersize disc - {dominantCount} titles cover {dvdEpisodeCount} episodes (all 2-part)";
                                 
-                                validTitlesWithMinMax = new List<int>(episodeChapterGroup.Value);
+                                detectedTwoPartTitles = new List<int>(episodeChapterGroup.Value);
                                 logger.LogInfo($"✓ PRIORITY 5A MATCH: {dominantCount} titles × 2 = {dvdEpisodeCount} DVDCompare episodes");
                                 logger.LogInfo($"  All {dominantCount} titles are 2-part episodes");
-                                logger.LogInfo($"  Auto-checking 2-part for titles: [{string.Join(",", validTitlesWithMinMax)}]");
+                                logger.LogInfo($"  Auto-checking 2-part for titles: [{string.Join(",", detectedTwoPartTitles)}]");
                                 Console.WriteLine($"[DEBUG] ✓ PRIORITY 5A: Supersize disc detected via DVDCompare count");
                                 progress?.Report(new RipProgress { StatusMessage = matchReason });
 
@@ -1177,10 +1177,10 @@ public static partial class RippingEngine
                                     matchFound = true;
                                     matchReason = $"Priority 5B: TVDB supersize disc - {dominantCount} titles are {durationRatio:F2}x TVDB duration (all 2-part)";
 
-                                    validTitlesWithMinMax = new List<int>(episodeChapterGroup.Value);
+                                    detectedTwoPartTitles = new List<int>(episodeChapterGroup.Value);
                                     logger.LogInfo($"✓ PRIORITY 5B MATCH: {dominantCount} titles × 2 = {episodeCount} episodes");
                                     logger.LogInfo($"  Disc median ({discMedianDuration:F1}min) is {durationRatio:F2}x TVDB median ({tvdbMedianDuration:F1}min)");
-                                    logger.LogInfo($"  Auto-checking 2-part for titles: [{string.Join(",", validTitlesWithMinMax)}]");
+                                    logger.LogInfo($"  Auto-checking 2-part for titles: [{string.Join(",", detectedTwoPartTitles)}]");
                                     Console.WriteLine($"[DEBUG] ✓ PRIORITY 5B: Supersize disc detected via TVDB duration ratio");
                                     progress?.Report(new RipProgress { StatusMessage = matchReason });
 
@@ -1407,7 +1407,7 @@ public static partial class RippingEngine
             }
 
             // Merge priority-detected 2-part titles into the 2-part list (if not already auto-detected)
-            foreach (int title in validTitlesWithMinMax)
+            foreach (int title in detectedTwoPartTitles)
             {
                 // Titles flagged by the earlier priorities are also added, so they show as 2-part
                 // in the dialog.
@@ -1474,10 +1474,10 @@ public static partial class RippingEngine
             List<int>? userSelectedExtras = extraTitles; // user-selected extras to rip
             
             // Create a dictionary for episode order tracking
-            var titleToSegmentMap = new Dictionary<int, TitleInfo>();
+            var titleInfoByNumber = new Dictionary<int, TitleInfo>();
             foreach (var titleInfo in filteredTitles)
             {
-                titleToSegmentMap[titleInfo.TitleNumber] = titleInfo;
+                titleInfoByNumber[titleInfo.TitleNumber] = titleInfo;
             }
             
             // Convert TitleInfo list back to ordered list
@@ -1538,7 +1538,7 @@ public static partial class RippingEngine
                 int episodeNumber = currentEpisode;
                 
                 // Check if this title is a 2-part episode
-                bool isTwoPartEpisode = titleToSegmentMap.ContainsKey(tnum) && titleToSegmentMap[tnum].IsTwoPartEpisode;
+                bool isTwoPartEpisode = titleInfoByNumber.ContainsKey(tnum) && titleInfoByNumber[tnum].IsTwoPartEpisode;
                 
                 // A 2-part title uses two episode numbers. Starting at E05, it is named
                 // "S..E05E06" and the next title becomes E07.
@@ -1597,16 +1597,14 @@ public static partial class RippingEngine
 
                 // Calculate base bytes BEFORE this episode
                 long completedBytesBeforeThisEpisode = completedBytes;
-                long totalBytesForMonitoring = totalBytesToRip;
-                long totalMBForMonitoring = totalMB;
                 // The monitor watches the output file grow while MakeMKV runs; it stops once
                 // monitoringActive is cleared after the call and is awaited then.
                 titleContext.episodeIndex = episodeIndex;
                 var episodeMonitor = new EpisodeRipState
                 {
                     episodeDisplay = episodeDisplay, expectedSizeBytes = expectedSizeBytes,
-                    totalBytesForMonitoring = totalBytesForMonitoring, completedBytesBeforeThisEpisode = completedBytesBeforeThisEpisode,
-                    totalMBForMonitoring = totalMBForMonitoring, monitoringActive = true, titles = titleContext
+                    totalBytesForMonitoring = totalBytesToRip, completedBytesBeforeThisEpisode = completedBytesBeforeThisEpisode,
+                    totalMBForMonitoring = totalMB, monitoringActive = true, titles = titleContext
                 };
                 var monitorTask = Task.Run(episodeMonitor.MonitorRipAsync, cancellationToken);
 
@@ -1800,7 +1798,7 @@ public static partial class RippingEngine
                 }
 
                 // Check for unknown streams (needs track selection)
-                titleToSegmentMap.TryGetValue(tnum, out var currentTitleInfo);
+                titleInfoByNumber.TryGetValue(tnum, out var currentTitleInfo);
                 bool needsTrackSelection = TrackSelectionNeeded(currentTitleInfo);
                 string episodeFilePath = targetPath;
                 int episodeNumberForLog = episodeIndex;
@@ -1826,25 +1824,25 @@ public static partial class RippingEngine
                         bool remuxOk = false;
                         try
                         {
-                            var audioTracks = titleToSegmentMap.ContainsKey(tnum) 
-                                ? titleToSegmentMap[tnum].AudioTrackDetails
+                            var audioTracks = titleInfoByNumber.ContainsKey(tnum) 
+                                ? titleInfoByNumber[tnum].AudioTrackDetails
                                     .Where(a => a.IsSelected)
                                     .OrderBy(a => a.TypeIndex)
                                     .Select(a => a.StreamIndex.ToString()).ToArray()
                                 : Array.Empty<string>();
-                            var subtitleTracks = titleToSegmentMap.ContainsKey(tnum) 
-                                ? titleToSegmentMap[tnum].SubtitleTrackDetails
+                            var subtitleTracks = titleInfoByNumber.ContainsKey(tnum) 
+                                ? titleInfoByNumber[tnum].SubtitleTrackDetails
                                     .Where(s => s.IsSelected)
                                     .Select(s => s.StreamIndex.ToString()).ToArray()
                                 : Array.Empty<string>();
-                            var defaultAudio = titleToSegmentMap.ContainsKey(tnum) 
-                                ? titleToSegmentMap[tnum].AudioTrackDetails
+                            var defaultAudio = titleInfoByNumber.ContainsKey(tnum) 
+                                ? titleInfoByNumber[tnum].AudioTrackDetails
                                     .Where(a => a.IsDefaultOutput)
                                     .OrderBy(a => a.TypeIndex)
                                     .Select(a => a.StreamIndex.ToString()).FirstOrDefault()
                                 : null;
-                            string? defaultSubtitle = titleToSegmentMap.ContainsKey(tnum) 
-                                ? titleToSegmentMap[tnum].SubtitleTrackDetails
+                            string? defaultSubtitle = titleInfoByNumber.ContainsKey(tnum) 
+                                ? titleInfoByNumber[tnum].SubtitleTrackDetails
                                     .Where(s => s.IsDefaultOutput)
                                     .Select(s => s.StreamIndex.ToString()).FirstOrDefault()
                                 : null;
@@ -1869,7 +1867,7 @@ public static partial class RippingEngine
                 
                 // This percentage counts episodes, not bytes, so it can differ from the byte-based
                 // figures reported before.
-                int overallPercent = (int)((episodeIndex * 100) / episodeCount);
+                int overallPercent = (episodeIndex * 100) / episodeCount;
                 progress?.Report(new RipProgress { 
                     StatusMessage = $"Completed episode {episodeIndex}/{episodeCount} - Overall: {overallPercent}%",
                     IsRippingProgress = true,
@@ -1971,12 +1969,12 @@ public static partial class RippingEngine
                         // The cache key is per show and season. For "Foo" season 1 it is
                         // "Foo_S01", so any disc of that season can reuse a destination already
                         // learned.
-                        string? keyForTv = TranscodeQueueManager.GetFileBotDestination(cacheKey);
+                        string? cachedDestination = TranscodeQueueManager.GetFileBotDestination(cacheKey);
                         
-                        if (!string.IsNullOrEmpty(keyForTv))
+                        if (!string.IsNullOrEmpty(cachedDestination))
                         {
                             // We already know the destination from first episode
-                            logger?.LogInfo($"Found cached FileBot destination for {cacheKey}: {keyForTv}");
+                            logger?.LogInfo($"Found cached FileBot destination for {cacheKey}: {cachedDestination}");
                             logger?.LogInfo($"Queueing TV extra {extraIndex} immediately with correct destination");
                             
                             TranscodeQueueManager.AddToQueue(
@@ -1986,7 +1984,7 @@ public static partial class RippingEngine
                                 outputFolder: settings.TVFolder,
                                 handBrakePath: settings.HandBrakePath,
                                 fileBotPath: "",
-                                extrasParentFolder: keyForTv);
+                                extrasParentFolder: cachedDestination);
                             
                             progress?.Report(new RipProgress { StatusMessage = $"TV extra {extraIndex} queued immediately (destination known)" });
                             
@@ -2230,9 +2228,9 @@ public static partial class RippingEngine
                         Directory.CreateDirectory(extrasDestPath);
                         
                         var extraFiles = Directory.GetFiles(extrasPath, "*.mkv");
-                        for (int eptNum = 0; eptNum < extraFiles.Length; eptNum++)
+                        for (int extraIdx = 0; extraIdx < extraFiles.Length; extraIdx++)
                         {
-                            string extraFile = extraFiles[eptNum];
+                            string extraFile = extraFiles[extraIdx];
                             string destPath = Path.Combine(extrasDestPath, Path.GetFileName(extraFile));
                             await SafeMoveAsync(extraFile, destPath, progress, cancellationToken);
                             progress?.Report(new RipProgress { StatusMessage = $"Moved extra {Path.GetFileName(extraFile)}" });
