@@ -459,15 +459,15 @@ public static partial class RippingEngine
         }
 
         // A value of -1 means no main movie was chosen; later code tests for >= 0.
-        int wifeAcceptanceTitle = userSelectedMovies.Count > 0 ? userSelectedMovies[0].TitleNumber : -1;
+        int mainTitleNumber = userSelectedMovies.Count > 0 ? userSelectedMovies[0].TitleNumber : -1;
 
         // Calculate expected size for progress tracking
-        long expectedSizeBytes = titleSizes.ContainsKey(wifeAcceptanceTitle) 
-                                 ? titleSizes[wifeAcceptanceTitle] 
+        long expectedSizeBytes = titleSizes.ContainsKey(mainTitleNumber) 
+                                 ? titleSizes[mainTitleNumber] 
                                  : 8_000_000_000L;
 
         // Calculate total bytes to rip for overall progress
-        long movieBytes = (wifeAcceptanceTitle >= 0) ? expectedSizeBytes : 0;
+        long movieBytes = (mainTitleNumber >= 0) ? expectedSizeBytes : 0;
         // Each extra without a known size counts as 1 GB, so an extras-only rip never has a zero
         // total.
         long extrasBytes = userSelectedExtras?.Sum(t => titleSizes.ContainsKey(t) 
@@ -479,7 +479,7 @@ public static partial class RippingEngine
 
         // RIP MOVIE
         currentStep++;
-        if (wifeAcceptanceTitle >= 0)
+        if (mainTitleNumber >= 0)
         {
             progress?.Report(new RipProgress 
             { 
@@ -545,12 +545,12 @@ public static partial class RippingEngine
             
             // Track MakeMKV command for debugging
             DateTime ripStartTime = DateTime.Now;
-            string movieMakemkvCommand = $"mkv {discArg} {wifeAcceptanceTitle} \"{movieTempPath}\"";
+            string movieMakemkvCommand = $"mkv {discArg} {mainTitleNumber} \"{movieTempPath}\"";
             logger.LogInfo("MakeMKV command: " + movieMakemkvCommand);
             
             // Launch MakeMKV with retries for stalled/failed processes
             var (success, makemkvOutput, retryError) = await RetryMakeMKVOperationAsync(
-                () => RunProcessAsync(settings.MakeMKVPath, $"mkv {discArg} {wifeAcceptanceTitle} \"{movieTempPath}\"", cancellationToken),
+                () => RunProcessAsync(settings.MakeMKVPath, $"mkv {discArg} {mainTitleNumber} \"{movieTempPath}\"", cancellationToken),
                 $"Movie: {movieTitle} ({movieYear})", logger, progress, cancellationToken);
             
             // The flag is cleared before awaiting the monitor, so the loop ends within one delay
