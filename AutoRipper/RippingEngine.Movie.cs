@@ -445,8 +445,7 @@ public static partial class RippingEngine
         var (allTitlesList, titleSizes, isBluray, largestTitle) = await ScanMovieDiscAsync(settings, drive, discArg, movieTitle, movieYear, logger, progress, cancellationToken);
 
         // SHOW TITLE SELECTION DIALOG with movie parameters
-        var (userSelectedMovies, selectedExtras, _) = await ShowTitleSelectionDialogAsync(owner, allTitlesList, new List<int> { largestTitle }, progress, true, 1, drive, isBluray);
-        var userSelectedExtras = selectedExtras;
+        var (userSelectedMovies, userSelectedExtras, _) = await ShowTitleSelectionDialogAsync(owner, allTitlesList, new List<int> { largestTitle }, progress, true, 1, drive, isBluray);
         
         // Extras alone are allowed; in that case the main-movie block below is skipped entirely.
         if (userSelectedMovies.Count == 0 && (userSelectedExtras == null || userSelectedExtras.Count == 0))
@@ -499,13 +498,13 @@ public static partial class RippingEngine
                     {
                         if (Directory.Exists(movieTempPath))
                         {
-                            var files = Directory.GetFiles(movieTempPath, "*.mkv")
+                            var largestFile = Directory.GetFiles(movieTempPath, "*.mkv")
                                 .OrderByDescending(f => new FileInfo(f).Length)
                                 .FirstOrDefault();
                             
-                            if (files != null && File.Exists(files))
+                            if (largestFile != null && File.Exists(largestFile))
                             {
-                                var fileInfo = new FileInfo(files);
+                                var fileInfo = new FileInfo(largestFile);
                                 if (fileInfo.Length > 0)
                                 {
                                     // Calculate movie extraction progress (between 0-90% of total)
@@ -737,13 +736,13 @@ public static partial class RippingEngine
                         {
                             if (Directory.Exists(extrasPath))
                             {
-                                var files = Directory.GetFiles(extrasPath, "*.mkv")
+                                var largestFile = Directory.GetFiles(extrasPath, "*.mkv")
                                     .OrderByDescending(f => new FileInfo(f).Length)
                                     .FirstOrDefault();
                                     
-                                if (files != null && File.Exists(files))
+                                if (largestFile != null && File.Exists(largestFile))
                                 {
-                                    var fileInfo = new FileInfo(files);
+                                    var fileInfo = new FileInfo(largestFile);
                                     if (fileInfo.Length > 0)
                                     {
                                         // Calculate extra progress percentage
@@ -885,7 +884,7 @@ public static partial class RippingEngine
         // EjectBeforeTranscode.
         EjectDrive(drive, progress);
 
-        // STEP 4: Notification.
+        // Notification.
         currentStep++;
 
         // Send immediate notification that rip is complete.
