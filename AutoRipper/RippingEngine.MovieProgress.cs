@@ -47,16 +47,15 @@ public static partial class RippingEngine
                     .Where(f => f.Length > 0)
                     .ToList();
                     
-                var recent = allMkvFiles
+                var monitoredFile = allMkvFiles
                     .Where(f => (DateTime.Now - f.LastWriteTime).TotalSeconds < 30)
                     .OrderByDescending(f => f.LastWriteTime)
                     .FirstOrDefault();
 
                 // If no file was written in the last 30 s, the newest file is used anyway, so a
                 // stalled rip keeps being watched instead of dropping the monitor.
-                recent ??= allMkvFiles.OrderByDescending(f => f.LastWriteTime).FirstOrDefault();
+                monitoredFile ??= allMkvFiles.OrderByDescending(f => f.LastWriteTime).FirstOrDefault();
 
-                var monitoredFile = recent;
                 // A different file means a new title has started. The monitor and the stall
                 // counter restart so growth from the old file does not carry over.
                 if (monitoredFile != null && monitoredFile.FullName != lastMonitoredFile)
@@ -316,14 +315,13 @@ public static partial class RippingEngine
                     .Where(f => f.Length > 0)
                     .ToList();
                     
-                var recent = allFiles
+                var file = allFiles
                     .Where(f => (DateTime.Now - f.LastWriteTime).TotalSeconds < 30)
                     .OrderByDescending(f => f.LastWriteTime)
                     .FirstOrDefault();
 
-                recent ??= allFiles.OrderByDescending(f => f.LastWriteTime).FirstOrDefault();
+                file ??= allFiles.OrderByDescending(f => f.LastWriteTime).FirstOrDefault();
 
-                var file = recent;
                 // lastMonitoredFile starts empty, so the first found file always creates a
                 // monitor. A monitor is also recreated if the previous file has been deleted.
                 if (file != null && (!File.Exists(lastMonitoredFile) || file.FullName != lastMonitoredFile))
