@@ -453,7 +453,7 @@ public static partial class RippingEngine
 
             // Each value is wrapped in quotes and the list is joined with spaces, so a value that
             // itself holds a quote breaks the command line.
-            var args2 = new List<string>
+            var args = new List<string>
             {
                 "--mode", "tv",
                 "--preset", $"\"{rip.handBrakePreset}\"",
@@ -472,23 +472,23 @@ public static partial class RippingEngine
                 var queuePath = !string.IsNullOrEmpty(rip.settings.TempFolder)
                     ? rip.settings.TempFolder
                     : TranscodeQueueManager.GetQueuePath();
-                args2.AddRange(new[] { "--queue-path", $"\"{queuePath}\"" });
+                args.AddRange(new[] { "--queue-path", $"\"{queuePath}\"" });
             }
 
             if (rip.settings.SkipFileBot)
             {
-                args2.Add("--skip-filebot");
+                args.Add("--skip-filebot");
             }
             else
             {
-                args2.AddRange(new[]
+                args.AddRange(new[]
                 {
                     "--filebot", $"\"{rip.settings.FileBotPath}\""
                 });
 
                 if (!string.IsNullOrEmpty(rip.settings.FileBotTVPattern))
                 {
-                    args2.AddRange(new[]
+                    args.AddRange(new[]
                     {
                         "--tv-pattern", $"\"{rip.settings.FileBotTVPattern}\""
                     });
@@ -496,14 +496,14 @@ public static partial class RippingEngine
 
                 if (!string.IsNullOrEmpty(rip.settings.FileBotMoviePattern))
                 {
-                    args2.AddRange(new[]
+                    args.AddRange(new[]
                     {
                         "--movie-pattern", $"\"{rip.settings.FileBotMoviePattern}\""
                     });
                 }
             }
 
-            StartTranscodingWorker(string.Join(" ", args2), rip.settings, rip.progress);
+            StartTranscodingWorker(string.Join(" ", args), rip.settings, rip.progress);
             if (rip.settings.MaxConcurrentTranscodes > 0)
             {
                 TranscodeQueueManager.StartTranscoderIfNeeded();
