@@ -445,8 +445,7 @@ public static partial class RippingEngine
         var (allTitlesList, titleSizes, isBluray, largestTitle) = await ScanMovieDiscAsync(settings, drive, discArg, movieTitle, movieYear, logger, progress, cancellationToken);
 
         // SHOW TITLE SELECTION DIALOG with movie parameters
-        var (userSelectedMovies, selectedExtras, _) = await ShowTitleSelectionDialogAsync(owner, allTitlesList, new List<int> { largestTitle }, progress, true, 1, drive, isBluray);
-        var userSelectedExtras = selectedExtras;
+        var (userSelectedMovies, userSelectedExtras, _) = await ShowTitleSelectionDialogAsync(owner, allTitlesList, new List<int> { largestTitle }, progress, true, 1, drive, isBluray);
         
         // Extras alone are allowed; in that case the main-movie block below is skipped entirely.
         if (userSelectedMovies.Count == 0 && (userSelectedExtras == null || userSelectedExtras.Count == 0))
@@ -459,15 +458,15 @@ public static partial class RippingEngine
         }
 
         // A value of -1 means no main movie was chosen; later code tests for >= 0.
-        int wifeAcceptanceTitle = userSelectedMovies.Count > 0 ? userSelectedMovies[0].TitleNumber : -1;
+        int mainTitleNumber = userSelectedMovies.Count > 0 ? userSelectedMovies[0].TitleNumber : -1;
 
         // Calculate expected size for progress tracking
-        long expectedSizeBytes = titleSizes.ContainsKey(wifeAcceptanceTitle) 
-                                 ? titleSizes[wifeAcceptanceTitle] 
+        long expectedSizeBytes = titleSizes.ContainsKey(mainTitleNumber) 
+                                 ? titleSizes[mainTitleNumber] 
                                  : 8_000_000_000L;
 
         // Calculate total bytes to rip for overall progress
-        long movieBytes = (wifeAcceptanceTitle >= 0) ? expectedSizeBytes : 0;
+        long movieBytes = (mainTitleNumber >= 0) ? expectedSizeBytes : 0;
         // Each extra without a known size counts as 1 GB, so an extras-only rip never has a zero
         // total.
         long extrasBytes = userSelectedExtras?.Sum(t => titleSizes.ContainsKey(t) 
@@ -479,7 +478,7 @@ public static partial class RippingEngine
 
         // RIP MOVIE
         currentStep++;
-        if (wifeAcceptanceTitle >= 0)
+        if (mainTitleNumber >= 0)
         {
             progress?.Report(new RipProgress 
             { 
@@ -499,13 +498,13 @@ public static partial class RippingEngine
                     {
                         if (Directory.Exists(movieTempPath))
                         {
-                            var files = Directory.GetFiles(movieTempPath, "*.mkv")
+                            var largestFile = Directory.GetFiles(movieTempPath, "*.mkv")
                                 .OrderByDescending(f => new FileInfo(f).Length)
                                 .FirstOrDefault();
                             
-                            if (files != null && File.Exists(files))
+                            if (largestFile != null && File.Exists(largestFile))
                             {
-                                var fileInfo = new FileInfo(files);
+                                var fileInfo = new FileInfo(largestFile);
                                 if (fileInfo.Length > 0)
                                 {
                                     // Calculate movie extraction progress (between 0-90% of total)
@@ -545,12 +544,12 @@ public static partial class RippingEngine
             
             // Track MakeMKV command for debugging
             DateTime ripStartTime = DateTime.Now;
-            string movieMakemkvCommand = $"mkv {discArg} {wifeAcceptanceTitle} \"{movieTempPath}\"";
+            string movieMakemkvCommand = $"mkv {discArg} {mainTitleNumber} \"{movieTempPath}\"";
             logger.LogInfo("MakeMKV command: " + movieMakemkvCommand);
             
             // Launch MakeMKV with retries for stalled/failed processes
             var (success, makemkvOutput, retryError) = await RetryMakeMKVOperationAsync(
-                () => RunProcessAsync(settings.MakeMKVPath, $"mkv {discArg} {wifeAcceptanceTitle} \"{movieTempPath}\"", cancellationToken),
+                () => RunProcessAsync(settings.MakeMKVPath, $"mkv {discArg} {mainTitleNumber} \"{movieTempPath}\"", cancellationToken),
                 $"Movie: {movieTitle} ({movieYear})", logger, progress, cancellationToken);
             
             // The flag is cleared before awaiting the monitor, so the loop ends within one delay
@@ -737,13 +736,13 @@ public static partial class RippingEngine
                         {
                             if (Directory.Exists(extrasPath))
                             {
-                                var files = Directory.GetFiles(extrasPath, "*.mkv")
+                                var largestFile = Directory.GetFiles(extrasPath, "*.mkv")
                                     .OrderByDescending(f => new FileInfo(f).Length)
                                     .FirstOrDefault();
                                     
-                                if (files != null && File.Exists(files))
+                                if (largestFile != null && File.Exists(largestFile))
                                 {
-                                    var fileInfo = new FileInfo(files);
+                                    var fileInfo = new FileInfo(largestFile);
                                     if (fileInfo.Length > 0)
                                     {
                                         // Calculate extra progress percentage
@@ -885,7 +884,7 @@ public static partial class RippingEngine
         // EjectBeforeTranscode.
         EjectDrive(drive, progress);
 
-        // STEP 4: Notification.
+        // Notification.
         currentStep++;
 
         // Send immediate notification that rip is complete.
