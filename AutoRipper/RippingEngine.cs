@@ -153,9 +153,9 @@ namespace AutoRipper
                     // seconds, so both sides of the offset are seconds. For example, 44.5 min
                     // becomes 2670 s, and against a 44:20 episode (2660 s) the offset is +10 s.
                     // The 4.0 and 10.0 limits below are therefore seconds too.
-                    double titleMin = allTitles[titleId] * 60;
-                    double dvdcMin = dvdCompareEpisodes[i].Duration.TotalSeconds;
-                    double offset = titleMin - dvdcMin;
+                    double titleSeconds = allTitles[titleId] * 60;
+                    double dvdcSeconds = dvdCompareEpisodes[i].Duration.TotalSeconds;
+                    double offset = titleSeconds - dvdcSeconds;
                     
                     offsets.Add(offset);
                 }
