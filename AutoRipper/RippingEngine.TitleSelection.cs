@@ -74,23 +74,23 @@ namespace AutoRipper
             }
 
             // Check case (b): take titles in order and compare each with its expected episode duration
-            var matchedA = new List<KeyValuePair<int, double>>();
+            var titlesInOrder = new List<KeyValuePair<int, double>>();
             foreach (var t in allTitles.Where(t => t.Value >= 5 && t.Value <= 120)
                 .OrderBy(t => t.Key))
             {
-                matchedA.Add(t);
+                titlesInOrder.Add(t);
                 // Up to twice the needed count is collected, but the check below only compares the
                 // first episodesNeeded titles by position.
-                if (matchedA.Count >= episodesNeeded * 2) break;
+                if (titlesInOrder.Count >= episodesNeeded * 2) break;
             }
 
             // For each episode needed, check if the title in that position is within ±5min
             var validMatches = new List<(int epNum, int titleNum, double diff)>();
-            for (int i = 0; i < episodesNeeded && i < matchedA.Count; i++)
+            for (int i = 0; i < episodesNeeded && i < titlesInOrder.Count; i++)
             {
                 var epNum = episodeStart + i;
-                var titleNum = matchedA[i].Key;
-                var titleDur = matchedA[i].Value;
+                var titleNum = titlesInOrder[i].Key;
+                var titleDur = titlesInOrder[i].Value;
                 double tvdbDur;
                 // An episode number missing from TVDB adds no entry, so validMatches falls short
                 // and the title-order case is rejected.
@@ -107,16 +107,15 @@ namespace AutoRipper
                 validMatches.All(m => m.diff <= 5))
             {
                 var result = validMatches.OrderBy(m => m.epNum).Select(m => m.titleNum).ToList();
-                var diffs = string.Join(", ", validMatches
+                var durationList = string.Join(", ", validMatches
                     .OrderBy(m => m.epNum)
                     .Select(m => $"{tvdbDurations[m.epNum]:F0}min"));
-                // The detail lists the TVDB durations, not the differences, despite the variable
-                // name.
-                return (result, "TVDB-TitleOrder", $"Title order validated with TVDB ({diffs})");
+                // The detail lists the TVDB durations, not the differences.
+                return (result, "TVDB-TitleOrder", $"Title order validated with TVDB ({durationList})");
             }
 
             // Case (c): reorder by picking the closest unused title within ±5min for each episode
-            var matchedD = new List<(int epNum, int titleNum, double diff)>();
+            var closestMatches = new List<(int epNum, int titleNum, double diff)>();
             var usedTitles = new HashSet<int>();
             
             // The matching is greedy in episode order. Earlier episodes claim the closest titles
@@ -140,20 +139,20 @@ namespace AutoRipper
                 // worse match.
                 if (bestMatch != null && bestMatch.Diff <= 5)
                 {
-                    matchedD.Add((epNum, bestMatch.TitleNum, bestMatch.Diff));
+                    closestMatches.Add((epNum, bestMatch.TitleNum, bestMatch.Diff));
                     usedTitles.Add(bestMatch.TitleNum);
                 }
             }
 
             // Each episode adds at most one entry, so this holds only when every episode in the
             // range matched.
-            if (matchedD.Count >= episodesNeeded)
+            if (closestMatches.Count >= episodesNeeded)
             {
                 // Sort by epNum to match episodes in order
-                var sortedD = matchedD.OrderBy(m => m.epNum).ToList();
-                var result = sortedD.Select(m => m.titleNum).ToList();
-                var diffs = string.Join(", ", sortedD.Select(m => $"{tvdbDurations[m.epNum]:F0}min"));
-                return (result, "TVDB-DurationReordered", $"Title order didn't match, reordered by duration ({diffs})");
+                var sortedClosestMatches = closestMatches.OrderBy(m => m.epNum).ToList();
+                var result = sortedClosestMatches.Select(m => m.titleNum).ToList();
+                var durationList = string.Join(", ", sortedClosestMatches.Select(m => $"{tvdbDurations[m.epNum]:F0}min"));
+                return (result, "TVDB-DurationReordered", $"Title order didn't match, reordered by duration ({durationList})");
             }
 
             // Fallback: titles sorted by title # with outlier filtering
@@ -203,7 +202,7 @@ namespace AutoRipper
 
             // The result may hold fewer titles than episodesNeeded.
             return (normalTitles, "Partial-Fallback-Filtered",
-                $"TVDB matched {matchedD.Count}/{episodesNeeded} episodes (some mismatches), using fallback with outlier filtering");
+                $"TVDB matched {closestMatches.Count}/{episodesNeeded} episodes (some mismatches), using fallback with outlier filtering");
         }
 
         /// <summary>
