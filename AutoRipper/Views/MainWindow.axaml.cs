@@ -346,7 +346,7 @@ public partial class MainWindow : Window
                         // If the process is gone, check whether its log file is still being updated.
                         if (!isActuallyRunning)
                         {
-                            string liveLog = "";
+                            string outputPath = "";
                             // The per-PID mapping file sits next to the queue file and holds the
                             // output path; when it is absent or empty, the output path is rebuilt
                             // from the source name and destination directory, e.g.
@@ -354,20 +354,20 @@ public partial class MainWindow : Window
                             var pidMapping = Path.Combine(Path.GetDirectoryName(TranscodeQueueManager.QueueFile)!, $"AutoRipper_CurrentTranscode_{pid}.txt");
                             if (File.Exists(pidMapping)) 
                             {
-                                try { liveLog = File.ReadAllText(pidMapping).Trim(); } catch {}
+                                try { outputPath = File.ReadAllText(pidMapping).Trim(); } catch {}
                             }
                             
-                            if (string.IsNullOrEmpty(liveLog) && parts.Length >= 5)
+                            if (string.IsNullOrEmpty(outputPath) && parts.Length >= 5)
                             {
                                 var sourceMkvName = parts[3];
                                 var destDir = parts[4];
                                 var baseName = Path.GetFileNameWithoutExtension(sourceMkvName);
-                                liveLog = Path.Combine(destDir, baseName + ".mkv");
+                                outputPath = Path.Combine(destDir, baseName + ".mkv");
                             }
 
-                            if (!string.IsNullOrEmpty(liveLog))
+                            if (!string.IsNullOrEmpty(outputPath))
                             {
-                                var logFilePath = Path.Combine(Path.GetDirectoryName(liveLog)!, $"transcode_{pid}.log");
+                                var logFilePath = Path.Combine(Path.GetDirectoryName(outputPath)!, $"transcode_{pid}.log");
                                 if (File.Exists(logFilePath))
                                 {
                                     try 
