@@ -43,7 +43,7 @@ public partial class MainWindow : Window
             });
 
             // Perform drive scanning on background thread
-            var driveResults = await Task.Run(() =>
+            var (success, drives, opticalDrives, errorMessage) = await Task.Run(() =>
             {
                 var drives = new List<string>();
                 var opticalDrives = new List<string>();
@@ -148,8 +148,6 @@ public partial class MainWindow : Window
 
                 return (success, drives, opticalDrives, errorMessage);
             });
-
-            var (success, drives, opticalDrives, errorMessage) = driveResults;
 
             // Update UI on main thread with results
             await Dispatcher.UIThread.InvokeAsync(() =>
@@ -623,8 +621,7 @@ public partial class MainWindow : Window
                             // Also check for built-in presets
                             if (fileDoc.RootElement.TryGetProperty("PresetBuiltin", out var builtin))
                             {
-                                var builtinRoot = fileDoc.RootElement;
-                                if (builtinRoot.TryGetProperty("PresetName", out var builtinName))
+                                if (fileRoot.TryGetProperty("PresetName", out var builtinName))
                                 {
                                     var name = builtinName.GetString();
                                     if (!string.IsNullOrEmpty(name) && !macPresetList.Contains(name))
@@ -720,8 +717,7 @@ public partial class MainWindow : Window
             // If no PresetList, try PresetBuiltin (older format)
             if (presetList.Count == 0 && doc.RootElement.TryGetProperty("PresetBuiltin", out var presetsElement))
             {
-                var builtinRoot = doc.RootElement;
-                if (builtinRoot.TryGetProperty("PresetName", out var nameElement))
+                if (root.TryGetProperty("PresetName", out var nameElement))
                 {
                     var presetName = nameElement.GetString();
                     if (!string.IsNullOrEmpty(presetName))
