@@ -9,7 +9,7 @@ using System;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using System.Linq;
-using s = Avalonia.Threading.Dispatcher;
+using Dispatcher = Avalonia.Threading.Dispatcher;
 using Avalonia.Interactivity;
 using Avalonia.Input;
 using Avalonia.Styling;
