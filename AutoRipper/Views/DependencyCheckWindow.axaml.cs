@@ -133,13 +133,12 @@ public partial class DependencyCheckWindow : Window
         grid.Children.Add(name);
         grid.Children.Add(status);
 
-        var border = new Border
+        return new Border
         {
             BorderBrush = new SolidColorBrush(Avalonia.Media.Color.Parse("#3A3A3A")),
             BorderThickness = new Thickness(0, 0, 0, 1),
             Child = grid
         };
-        return border;
     }
 
     private void UpdateRowVisual(Row row)

@@ -174,11 +174,11 @@ public partial class DependencyProgressWindow : Window
                 }
                 else
                 {
-                    var verb2 = isUpdate ? "updated" : "installed";
+                    var pastVerb = isUpdate ? "updated" : "installed";
                     progress.Report(new InstallProgress
                     {
                         Message = after.Found
-                            ? $"{descriptor.DisplayName} {verb2} successfully" +
+                            ? $"{descriptor.DisplayName} {pastVerb} successfully" +
                               (after.InstalledVersion != null ? $" (v{after.InstalledVersion})." : ".")
                             : $"{descriptor.DisplayName} install finished, but could not be verified. It may need a manual step.",
                         PercentComplete = 100

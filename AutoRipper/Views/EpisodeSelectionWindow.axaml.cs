@@ -435,11 +435,11 @@ namespace AutoRipper.Views
             // The hit visual is usually a child inside the item template. Walking up the parents
             // until a DataContext is a TitleInfoViewModel finds the row. The walk stops at the
             // ListBox itself.
-            var visualsAt = _titlesListBox.GetVisualsAt(point.Position).FirstOrDefault();
+            var hitVisual = _titlesListBox.GetVisualsAt(point.Position).FirstOrDefault();
             
-            if (visualsAt != null)
+            if (hitVisual != null)
             {
-                var control = visualsAt as Control;
+                var control = hitVisual as Control;
                 while (control != null && control != _titlesListBox)
                 {
                     if (control.DataContext is TitleInfoViewModel vm)
@@ -465,12 +465,12 @@ namespace AutoRipper.Views
                 return;
             }
 
-            var visualsAt = _titlesListBox.GetVisualsAt(point.Position).FirstOrDefault();
+            var hitVisual = _titlesListBox.GetVisualsAt(point.Position).FirstOrDefault();
             TitleInfoViewModel? targetVm = null;
             
-            if (visualsAt != null)
+            if (hitVisual != null)
             {
-                var control = visualsAt as Control;
+                var control = hitVisual as Control;
                 while (control != null && control != _titlesListBox)
                 {
                     if (control.DataContext is TitleInfoViewModel vm)
