@@ -69,8 +69,7 @@ public class TelegramNotificationService
 
         try
         {
-            var result = await SendMessage("AutoRipper test message - your notifications are working!");
-            return result;
+            return await SendMessage("AutoRipper test message - your notifications are working!");
         }
         catch (Exception ex)
         {
