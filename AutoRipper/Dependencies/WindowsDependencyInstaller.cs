@@ -146,7 +146,7 @@ public sealed class WindowsDependencyInstaller : IDependencyInstaller
         if (!cliResult.Success) return cliResult;
 
         progress.Report(new InstallProgress { Message = "HandBrake (CLI + GUI) installed.", PercentComplete = 100 });
-        var openOnceNote = $"{guiNote} Open HandBrake once to finish setup. Its presets won't be available until the GUI has been launched a first time.";
+        var openOnceNote = $"{guiNote} {HandBrakeOpenOnceNote}";
         return new InstallActionResult { Success = true, PostInstallNote = string.IsNullOrEmpty(guiNote) ? HandBrakeOpenOnceNote : openOnceNote };
     }
 
