@@ -171,8 +171,8 @@ public class TranscodingProgressManager
                     
                     using var reader = new StreamReader(fileStream);
                     string? line;
-                    string? lastOverallProgress = null;
-                    string? lastOverallProgressValue = null;
+                    string? lastOtherMarkerType = null;
+                    string? lastOtherMarkerValue = null;
                     bool foundCompletion = false;
                     string? lastTranscodeProgress = null;
                     string? lastTranscodeProgressValue = null;
@@ -222,8 +222,8 @@ public class TranscodingProgressManager
                             else if (lastTranscodeProgress == null)
                             {
                                 // Only use another marker if no TRANSCODE_PROGRESS found
-                                lastOverallProgress = type;
-                                lastOverallProgressValue = data;
+                                lastOtherMarkerType = type;
+                                lastOtherMarkerValue = data;
                             }
                         }
                     }
@@ -239,9 +239,9 @@ public class TranscodingProgressManager
                         ParseProgress(lastTranscodeProgress, lastTranscodeProgressValue);
                     }
                     // Fallback to the latest other marker if no transcode progress found
-                    else if (lastOverallProgress != null && lastOverallProgressValue != null)
+                    else if (lastOtherMarkerType != null && lastOtherMarkerValue != null)
                     {
-                        ParseProgress(lastOverallProgress, lastOverallProgressValue);
+                        ParseProgress(lastOtherMarkerType, lastOtherMarkerValue);
                     }
                     
                     // Handle completion
