@@ -336,7 +336,7 @@ namespace AutoRipper
 
                 try
                 {
-                    var updateInfo = await _updateService!.CheckForUpdateAsync("1.1.5");
+                    var updateInfo = await _updateService!.CheckForUpdateAsync(AppVersion.Current);
                     if (updateInfo != null)
                     {
                         var settings = AppSettings.Load();
