@@ -206,7 +206,7 @@ namespace AutoRipper
         public string Playlist { get; set; }
         public bool IsSelected { get; set; }
         
-        // Track information (new fields from enhanced parsing)
+        // Track information
         public string Chapters { get; set; } = "";
         public string VideoResolution { get; set; } = "";
         public string VideoCodec { get; set; } = "";
