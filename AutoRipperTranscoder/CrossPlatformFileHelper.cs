@@ -70,9 +70,9 @@ public static class CrossPlatformFileHelper
                     Console.WriteLine($"[DEBUG] Successfully replaced destination by move");
                     return true;
                 }
-                catch (Exception deleteEx)
+                catch (Exception replaceEx)
                 {
-                    Console.WriteLine($"[ERROR] Replacing move failed: {deleteEx.Message}");
+                    Console.WriteLine($"[ERROR] Replacing move failed: {replaceEx.Message}");
                     // Restore from backup if available
                     var backupFile = destFile + ".bak";
                     // This restores whatever "<dest>.bak" holds. The source file is not moved on
