@@ -248,19 +248,19 @@ class Program
             {
                 lastException = ex;
                 int delay = 1000 * (retry + 1);
-                Console.WriteLine($"[DEBUG] MoveFileWithBufferAsync retry {retry + 1}/{10}: {ex.Message}, waiting {delay}ms...");
+                Console.WriteLine($"[DEBUG] MoveFileWithBufferAsync retry {retry + 1}/10: {ex.Message}, waiting {delay}ms...");
                 await Task.Delay(delay);
             }
             catch (UnauthorizedAccessException ex) when (retry < 10 - 1)
             {
                 lastException = ex;
                 int delay = 1000 * (retry + 1);
-                Console.WriteLine($"[DEBUG] MoveFileWithBufferAsync retry {retry + 1}/{10}: {ex.Message}, waiting {delay}ms...");
+                Console.WriteLine($"[DEBUG] MoveFileWithBufferAsync retry {retry + 1}/10: {ex.Message}, waiting {delay}ms...");
                 await Task.Delay(delay);
             }
         }
         
-        throw new IOException($"Failed to move file after {10} attempts: {lastException?.Message}", lastException);
+        throw new IOException($"Failed to move file after 10 attempts: {lastException?.Message}", lastException);
     }
 
     /// <summary>
@@ -489,7 +489,7 @@ class Program
                         }
                     }
 
-                    string decodeOptions = "-f av_mkv";
+                    string formatOptions = "-f av_mkv";
                     // Audio tracks in the listed codecs are passed through untouched, and any
                     // other codec is re-encoded as AC3. All subtitle tracks are kept and none is
                     // burned in.
@@ -501,13 +501,13 @@ class Program
                     // one HandBrake has built in.
                     if (File.Exists(presetsFile))
                     {
-                        hbArgs = $"-i \"{EscapeArg(inputFile)}\" -o \"{EscapeArg(tempOutputFile)}\" {decodeOptions} " +
+                        hbArgs = $"-i \"{EscapeArg(inputFile)}\" -o \"{EscapeArg(tempOutputFile)}\" {formatOptions} " +
                                  $"--preset-import-file \"{EscapeArg(presetsFile!)}\" --preset \"{EscapeArg(preset)}\" " +
                                  $"--vfr {audioOptions} --all-subtitles --subtitle-burned=none";
                     }
                     else
                     {
-                        hbArgs = $"-i \"{EscapeArg(inputFile)}\" -o \"{EscapeArg(tempOutputFile)}\" {decodeOptions} " +
+                        hbArgs = $"-i \"{EscapeArg(inputFile)}\" -o \"{EscapeArg(tempOutputFile)}\" {formatOptions} " +
                                  $"--preset \"{EscapeArg(preset)}\" --vfr {audioOptions} " +
                                  $"--all-subtitles --subtitle-burned=none";
                     }
@@ -2028,7 +2028,7 @@ class Program
                     // Scan for pending extras that may need processing
                     await ScanAndProcessPendingExtrasAsync();
                     
-                    await Task.Delay(5000);
+                    await Task.Delay(EmptyCheckDelayMs);
                     continue;
                 }
 
@@ -2039,8 +2039,8 @@ class Program
 
             // A claimed line with fewer than 7 fields is marked done through the merging save
             // rather than run.
-            var parts2 = jobLine.Split('|');
-            if (parts2.Length < 7)
+            var jobFields = jobLine.Split('|');
+            if (jobFields.Length < 7)
             {
                 Console.WriteLine("[ERROR] Malformed queue entry, marking as done");
                 allLines[jobIndex] = "//" + jobLine;
@@ -2051,15 +2051,15 @@ class Program
             // Line layout: [1] mode, [2] preset, [3] file, [4] output folder, [5] HandBrake, [6]
             // FileBot, then optional [7] TV pattern, [8] movie pattern and [9] extras parent
             // folder. The defaults match ProcessSingleItem's.
-            string mode        = parts2[1];
-            string preset      = parts2[2];
-            string filePath    = parts2[3];
-            string output      = parts2[4];
-            string handBrake   = parts2[5];
-            string fileBot     = parts2[6];
-            string tvPattern   = parts2.Length > 7 ? parts2[7] : "{n}/Season {s}/{n} - {s00e00} - {t}";
-            string moviePattern= parts2.Length > 8 ? parts2[8] : "{n} ({y})/{n} ({y})";
-            string extrasParentFolder = parts2.Length > 9 ? parts2[9] : "";
+            string mode        = jobFields[1];
+            string preset      = jobFields[2];
+            string filePath    = jobFields[3];
+            string output      = jobFields[4];
+            string handBrake   = jobFields[5];
+            string fileBot     = jobFields[6];
+            string tvPattern   = jobFields.Length > 7 ? jobFields[7] : "{n}/Season {s}/{n} - {s00e00} - {t}";
+            string moviePattern= jobFields.Length > 8 ? jobFields[8] : "{n} ({y})/{n} ({y})";
+            string extrasParentFolder = jobFields.Length > 9 ? jobFields[9] : "";
 
             Console.WriteLine($"[DEBUG] Processing file: {Path.GetFileName(filePath)}");
             Console.WriteLine($"[DEBUG]   Mode: {mode}");
