@@ -547,7 +547,7 @@ public static partial class RippingEngine
     private sealed class ExtrasContext
     {
         public string extrasPath = "";
-        public long completedBytesBeforeExtras;
+        public long completedExtrasBytes;
         public TitleContext titles = null!;
     }
 
@@ -613,7 +613,7 @@ public static partial class RippingEngine
                         long sizeMB = fileBytes / 1048576;
                         long totalMB = extraExpectedSize / 1048576;
                         string speedStr = lastKnownSpeed > 0.1 ? $" ({lastKnownSpeed:F1} MB/s)" : "";
-                        long currentOverallProgress = extras.completedBytesBeforeExtras + titles.episodeBytesToRip + fileBytes;
+                        long currentOverallProgress = extras.completedExtrasBytes + titles.episodeBytesToRip + fileBytes;
                         // totalBytesToRip must be non-zero; the overall figure counts all episode
                         // bytes plus the extras done so far plus the current file.
                         int newOverallProgress = (int)(currentOverallProgress * 100 / titles.totalBytesToRip);

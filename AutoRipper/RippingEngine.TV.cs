@@ -1922,7 +1922,7 @@ public static partial class RippingEngine
                     var extraMonitor = new ExtraRipState
                     {
                         extraExpectedSize = extraExpectedSize, extraMonitoringActive = true,
-                        extras = new ExtrasContext { extrasPath = extrasPath, completedBytesBeforeExtras = completedBytes - completedBytesBeforeExtras, titles = titleContext }
+                        extras = new ExtrasContext { extrasPath = extrasPath, completedExtrasBytes = completedBytes - completedBytesBeforeExtras, titles = titleContext }
                     };
                     var extraMonitorTask = Task.Run(extraMonitor.MonitorExtraAsync, cancellationToken);
                     

@@ -114,7 +114,7 @@ public partial class SettingsWindow : Window
 
             // The running version is passed as a fixed string, so it has to be changed by hand
             // with each release.
-            var updateInfo = await _updateService.CheckForUpdateAsync("1.1.5");
+            var updateInfo = await _updateService.CheckForUpdateAsync(AppVersion.Current);
 
             if (updateInfo != null)
             {
