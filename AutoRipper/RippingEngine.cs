@@ -35,7 +35,7 @@ namespace AutoRipper
             logger?.LogInfo($"Disc titles: {allTitles.Count}");
             
             // PHASE 1: Match DVDCompare episodes to TVDB episodes by duration
-            var dvdcTotvdbMapping = new Dictionary<int, int>(); // DVDCompare index -> TVDB episode number
+            var dvdcToTvdbMapping = new Dictionary<int, int>(); // DVDCompare index -> TVDB episode number
             
             logger?.LogInfo("\n--- PHASE 1: Mapping DVDCompare → TVDB ---");
             
@@ -52,7 +52,7 @@ namespace AutoRipper
                     // Each TVDB episode can be claimed only once. Because the loop is greedy,
                     // earlier DVDCompare entries take their best episode first, and later entries
                     // must pick from what is left.
-                    if (dvdcTotvdbMapping.ContainsValue(tvdbEp)) continue; // Already matched
+                    if (dvdcToTvdbMapping.ContainsValue(tvdbEp)) continue; // Already matched
                     
                     double score = 0;
                     
@@ -86,7 +86,7 @@ namespace AutoRipper
                 // the exact position scores 80.
                 if (bestMatchTVDB != -1 && bestScore >= 30)
                 {
-                    dvdcTotvdbMapping[dvdcIdx] = bestMatchTVDB;
+                    dvdcToTvdbMapping[dvdcIdx] = bestMatchTVDB;
                     logger?.LogInfo($"  DVDCompare[{dvdcIdx}] \"{dvdcEp.Title}\" ({dvdcEp.Duration.TotalMinutes:F0}min) → TVDB Episode {bestMatchTVDB} ({tvdbDurations[bestMatchTVDB]:F0}min) [Score: {bestScore:F0}]");
                 }
                 else
@@ -271,7 +271,7 @@ namespace AutoRipper
             {
                 // Find which DVDCompare episode matches this TVDB episode
                 int dvdcIdx = -1;
-                foreach (var kvp in dvdcTotvdbMapping)
+                foreach (var kvp in dvdcToTvdbMapping)
                 {
                     if (kvp.Value == tvdbEp)
                     {

@@ -344,11 +344,11 @@ namespace AutoRipper.Dependencies
         private string GetOwningPackageArch(string path)
         {
             string resolved = DependencyResolver.ResolveSymlink(path) ?? path;
-            string qoq = RunCaptureStatic("pacman", new[] { "-Qoq", resolved });
-            if (string.IsNullOrWhiteSpace(qoq)) return null;
+            string owners = RunCaptureStatic("pacman", new[] { "-Qoq", resolved });
+            if (string.IsNullOrWhiteSpace(owners)) return null;
             // -Qoq prints only the package name; the first non-empty line is used if several
             // owners are listed.
-            return qoq.Split('\n', StringSplitOptions.RemoveEmptyEntries)[0].Trim();
+            return owners.Split('\n', StringSplitOptions.RemoveEmptyEntries)[0].Trim();
         }
 
         /// <summary>
