@@ -381,7 +381,7 @@ namespace AutoRipper
                 return null;
             }
 
-            public (long currentSize, bool made_progress, DateTime lastCheck, int progress, double speed, TimeSpan? eta, long estimatedSize) CheckProgress()
+            public (long currentSize, bool madeProgress, DateTime lastCheck, int progress, double speed, TimeSpan? eta, long estimatedSize) CheckProgress()
             {
                 DateTime now = DateTime.Now;
                 
@@ -489,7 +489,7 @@ namespace AutoRipper
                     }
 
                     // Check if file made progress
-                    bool made_progress = currentSize > lastSize;
+                    bool madeProgress = currentSize > lastSize;
 
                     // Update cache if file changed
                     if (currentSize != lastSize)
@@ -502,7 +502,7 @@ namespace AutoRipper
                     // stall brings the speed down to 0.
                     var (progress, speed, eta, estimatedSize) = progressCalc.CalculateProgress(currentSize);
 
-                    return (currentSize, made_progress, currentTime, progress, speed, eta, estimatedSize);
+                    return (currentSize, madeProgress, currentTime, progress, speed, eta, estimatedSize);
                 }
                 catch (Exception ex)
                 {
