@@ -440,7 +440,7 @@ public partial class MainWindow : Window
             foreach (var searchTerm in searchTerms)
             {
                 // First try exact title search
-                var exactUrl = $"http://www.omdbapi.com/?t={Uri.EscapeDataString(searchTerm)}&apikey=YOUR_OMDB_API_KEY";
+                var exactUrl = $"http://www.omdbapi.com/?t={Uri.EscapeDataString(searchTerm)}&apikey={OMDB_API_KEY}";
                 var exactResponse = await _httpClient.GetFromJsonAsync<OmdbMovie>(exactUrl);
 
                 // OMDb signals a miss with Response "False" in a 200 reply, so the flag is checked
@@ -451,7 +451,7 @@ public partial class MainWindow : Window
                 }
 
                 // If exact match fails, try search
-                var searchUrl = $"http://www.omdbapi.com/?s={Uri.EscapeDataString(searchTerm)}&apikey=YOUR_OMDB_API_KEY";
+                var searchUrl = $"http://www.omdbapi.com/?s={Uri.EscapeDataString(searchTerm)}&apikey={OMDB_API_KEY}";
                 var searchResponse = await _httpClient.GetFromJsonAsync<OmdbSearchResponse>(searchUrl);
 
                 if (searchResponse?.Search != null && searchResponse.Search.Length > 0)

@@ -658,7 +658,7 @@ public partial class MainWindow : Window
         {
             var loginData = new { apikey = TVDB_API_KEY };
             var response = await _httpClient.PostAsJsonAsync(
-                $"https://api4.thetvdb.com/v4/login",
+                $"{TVDB_BASE_URL}/login",
                 loginData
             );
 
@@ -741,7 +741,7 @@ public partial class MainWindow : Window
             _httpClient.DefaultRequestHeaders.Authorization = 
                 new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
             
-            string searchUrl = $"https://api4.thetvdb.com/v4/search?query={Uri.EscapeDataString(searchText)}&type=series";
+            string searchUrl = $"{TVDB_BASE_URL}/search?query={Uri.EscapeDataString(searchText)}&type=series";
             var response = await _httpClient.GetFromJsonAsync<TvdbSearchResponse>(searchUrl);
 
             // A null response and an empty result array are both reported as no results.

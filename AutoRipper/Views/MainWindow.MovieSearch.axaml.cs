@@ -34,7 +34,7 @@ namespace AutoRipper.Views
             {
                 // The query is escaped so that spaces, '&' and '=' in a title cannot break the
                 // query string.
-                string url = "http://www.omdbapi.com/?s=" + Uri.EscapeDataString(query) + "&apikey=YOUR_OMDB_API_KEY";
+                string url = "http://www.omdbapi.com/?s=" + Uri.EscapeDataString(query) + "&apikey=" + OMDB_API_KEY;
                 var response = await _httpClient.GetFromJsonAsync<OmdbSearchResponse>(url);
 
                 // A null response, a missing Search array and an empty one are all reported as "no
@@ -146,7 +146,7 @@ namespace AutoRipper.Views
 
             try
             {
-                string url = "http://www.omdbapi.com/?s=" + Uri.EscapeDataString(query) + "&apikey=YOUR_OMDB_API_KEY";
+                string url = "http://www.omdbapi.com/?s=" + Uri.EscapeDataString(query) + "&apikey=" + OMDB_API_KEY;
                 var response = await _httpClient.GetFromJsonAsync<OmdbSearchResponse>(url);
 
                 if (response?.Search != null && response.Search.Length > 0)
